@@ -2,11 +2,162 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
 using MelvoVo.PluginCore.Auth;
+using MelvoVo.PluginCore.Compatibility;
+using MelvoVo.PluginCore.Helpers;
 
 namespace MelvoVo.PluginCore.Api;
+
+/// <summary>
+/// The plugin API (plugin-api-v1) for one <see cref="RdSession"/>: its base URL and bearer id token,
+/// the selected account (or a job's own) on every call, and the host's surface tag.
+/// </summary>
+public sealed class RdApiClient
+{
+    private static readonly HttpClient Http = new();
+    private const int ToolPageSize = 100;
+
+    private readonly RdSession _session;
+
+    /// <summary>Client over the process-wide session.</summary>
+    public RdApiClient() : this(RdSession.Instance) { }
+
+    public RdApiClient(RdSession session)
+    {
+        _session = session ?? throw new ArgumentNullException(nameof(session));
+    }
+
+    public Task<MeResponse> GetMeAsync(CancellationToken ct = default)
+        => SendAsync<MeResponse>(HttpMethod.Get, "/plugin/me", null, null, ct);
+
+    /// <summary>Every tool the account may list, following <c>next_cursor</c> to the last page.</summary>
+    public async Task<IReadOnlyList<ToolSummary>> GetAllToolsAsync(int pageSize = ToolPageSize, CancellationToken ct = default)
+    {
+        var tools = new List<ToolSummary>();
+        string cursor = null;
+        do
+        {
+            var page = await SendAsync<CursorPage<ToolSummary>>(HttpMethod.Get,
+                "/plugin/tools" + Query(Page(pageSize, cursor)), null, null, ct).ConfigureAwait(false);
+            tools.AddRange(page.Data);
+            cursor = page.HasMore ? page.NextCursor : null;
+        }
+        while (!string.IsNullOrWhiteSpace(cursor));
+        return tools;
+    }
+
+    public Task<ToolDetail> GetToolAsync(string toolId, CancellationToken ct = default)
+        => SendAsync<ToolDetail>(HttpMethod.Get, "/plugin/tools/" + Uri.EscapeDataString(toolId), null, null, ct);
+
+    public async Task<IReadOnlyList<Kit>> GetKitsAsync(CancellationToken ct = default)
+        => (await SendAsync<KitListResponse>(HttpMethod.Get, "/tools", null, null, ct).ConfigureAwait(false)).Data;
+
+    public async Task<IReadOnlyList<ToolTag>> GetToolTagsAsync(CancellationToken ct = default)
+        => (await SendAsync<CursorPage<ToolTag>>(HttpMethod.Get, "/plugin/tool-tags", null, null, ct).ConfigureAwait(false)).Data;
+
+    public Task<PreviewCost> PreviewCostAsync(string toolId, string toolFieldsHash, IDictionary<string, object?> inputs, int numResults, CancellationToken ct = default)
+        => SendAsync<PreviewCost>(HttpMethod.Post, "/plugin/tools/" + Uri.EscapeDataString(toolId) + "/preview-cost",
+            JsonContent(RunBody(toolFieldsHash, inputs, numResults)), null, ct);
+
+    /// <summary>Submit a run: the request as JSON plus one file part per <paramref name="files"/> entry,
+    /// which <see cref="InputRef.Multipart"/> refers to by index.</summary>
+    public Task<GenerateAccepted> GenerateAsync(string toolId, string toolFieldsHash, IDictionary<string, object?> inputs, int numResults,
+        IReadOnlyList<GenerateFile> files, string idempotencyKey, CancellationToken ct = default)
+    {
+        var form = new MultipartFormDataContent();
+        var body = RunBody(toolFieldsHash, inputs, numResults);
+        body["attribution"] = _session.HostIdentity.GenerateAttribution;
+        form.Add(JsonContent(body), "request");
+        foreach (var file in files ?? Array.Empty<GenerateFile>())
+        {
+            var part = new ByteArrayContent(file.Bytes);
+            part.Headers.ContentType = new MediaTypeHeaderValue(file.ContentType);
+            form.Add(part, "files", file.FileName);
+        }
+        return SendAsync<GenerateAccepted>(HttpMethod.Post, "/plugin/tools/" + Uri.EscapeDataString(toolId) + "/generate", form,
+            req => req.Headers.Add("Idempotency-Key", idempotencyKey), ct);
+    }
+
+    /// <summary>Run status, asked on behalf of <paramref name="accountId"/> (the job's account) when given.</summary>
+    public Task<GenerationStatus> GetGenerationAsync(string requestId, CancellationToken ct = default, string accountId = null)
+        => SendAsync<GenerationStatus>(HttpMethod.Get, "/plugin/generations/" + Uri.EscapeDataString(requestId), null,
+            null, ct, accountId);
+
+    public Task<CursorPage<LibraryItem>> GetLibraryAsync(int limit, string cursor, LibraryFilters filters = null, CancellationToken ct = default)
+    {
+        var query = Page(limit, cursor);
+        if (filters != null) query.AddRange(filters.ToQuery());
+        return SendAsync<CursorPage<LibraryItem>>(HttpMethod.Get, "/plugin/library" + Query(query), null, null, ct);
+    }
+
+    public Task<CursorPage<UploadItem>> GetUploadsAsync(int limit, string cursor, CancellationToken ct = default)
+        => SendAsync<CursorPage<UploadItem>>(HttpMethod.Get, "/plugin/uploads" + Query(Page(limit, cursor)), null, null, ct);
+
+    public Task<UploadItem> CreateUploadAsync(byte[] bytes, string fileName, string mimeType, CancellationToken ct = default)
+    {
+        var form = new MultipartFormDataContent();
+        var part = new ByteArrayContent(bytes);
+        part.Headers.ContentType = new MediaTypeHeaderValue(mimeType);
+        form.Add(part, "file", fileName);
+        return SendAsync<UploadItem>(HttpMethod.Post, "/plugin/uploads", form, null, ct);
+    }
+
+    /// <summary>The bytes behind a signed output or thumbnail URL (no bearer: the URL carries its own grant).</summary>
+    public async Task<byte[]> DownloadAsync(string url, CancellationToken ct = default)
+    {
+        using var resp = await Http.GetAsync(url, ct).ConfigureAwait(false);
+        if (!resp.IsSuccessStatusCode)
+            throw ApiException.FromResponse(resp.StatusCode, await NetFxCompat.ReadAsStringAsync(resp.Content, ct).ConfigureAwait(false));
+        return await resp.Content.ReadAsByteArrayAsync().WaitAsync(ct).ConfigureAwait(false);
+    }
+
+    private async Task<T> SendAsync<T>(HttpMethod method, string path, HttpContent content, Action<HttpRequestMessage> configure,
+        CancellationToken ct, string accountId = null)
+    {
+        var idToken = await _session.GetIdTokenAsync(ct).ConfigureAwait(false);
+        using var req = new HttpRequestMessage(method, _session.BaseUrl + path) { Content = content };
+        req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", idToken);
+        req.Headers.Add("X-Account-Id", string.IsNullOrWhiteSpace(accountId) ? _session.SelectedAccountId : accountId);
+        req.Headers.Add("X-Surface", _session.HostIdentity.SurfaceTag);
+        configure?.Invoke(req);
+
+        using var resp = await Http.SendAsync(req, ct).ConfigureAwait(false);
+        var body = await NetFxCompat.ReadAsStringAsync(resp.Content, ct).ConfigureAwait(false);
+        if (!resp.IsSuccessStatusCode)
+            throw ApiException.FromResponse(resp.StatusCode, body);
+        return JsonSerializer.Deserialize<T>(body, JsonSettings.Api);
+    }
+
+    private static Dictionary<string, object> RunBody(string toolFieldsHash, IDictionary<string, object?> inputs, int numResults)
+        => new()
+        {
+            ["tool_fields_hash"] = toolFieldsHash,
+            ["inputs"] = inputs ?? new Dictionary<string, object?>(),
+            ["num_results"] = numResults,
+        };
+
+    private static StringContent JsonContent(object body)
+        => new(JsonSerializer.Serialize(body, JsonSettings.Api), Encoding.UTF8, "application/json");
+
+    private static List<KeyValuePair<string, string>> Page(int limit, string cursor)
+    {
+        var query = new List<KeyValuePair<string, string>> { new("limit", limit.ToString(System.Globalization.CultureInfo.InvariantCulture)) };
+        if (!string.IsNullOrWhiteSpace(cursor)) query.Add(new KeyValuePair<string, string>("cursor", cursor));
+        return query;
+    }
+
+    private static string Query(IEnumerable<KeyValuePair<string, string>> query)
+    {
+        var pairs = query.Select(p => Uri.EscapeDataString(p.Key) + "=" + Uri.EscapeDataString(p.Value)).ToList();
+        return pairs.Count == 0 ? string.Empty : "?" + string.Join("&", pairs);
+    }
+}
 
 /// <summary>An API failure carrying the plugin-api-v1 error object when present.</summary>
 public sealed class ApiException : Exception
