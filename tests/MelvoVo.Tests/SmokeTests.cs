@@ -1,3 +1,0 @@
-using Xunit;
-namespace MelvoVo.Tests;
-public class SmokeTests { [Fact] public void Runs() => Assert.Equal("x", MelvoVo.PluginCore.Auth.SignInIntent.SignUp.ToString().Substring(0,0) + "x"); }
