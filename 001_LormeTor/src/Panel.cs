@@ -36,8 +36,8 @@ public sealed class MelvoVoPanel : Panel
     {
         _session = PanelSession.Shared;
         _create = new CreateTabView(_session);
-        _library = new AssetGridView(_session, AssetSource.Library, showTabs: true, showSort: true);
-        _uploads = new AssetGridView(_session, AssetSource.Uploads, showTabs: true, showSort: true);
+        _library = new AssetGridView(_session, AssetSource.Library, showActionBar: true, allowPopOut: true);
+        _uploads = new AssetGridView(_session, AssetSource.Uploads, showActionBar: true, allowPopOut: true);
         _account = new AccountTabView(_session);
         _statusStrip = new StatusStripView(_session);
 

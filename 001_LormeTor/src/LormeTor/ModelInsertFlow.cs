@@ -1,5 +1,6 @@
 using Rhino;
 using Rhino.Geometry;
+using Rhino.Input;
 using Rhino.Input.Custom;
 using LormeTor.Tools;
 

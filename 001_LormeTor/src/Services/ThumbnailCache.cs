@@ -45,7 +45,7 @@ internal sealed class ThumbnailCache
         }
     }
 
-    public Task<Bitmap?> GetAsync(string key, string url, CancellationToken ct)
+    public Task<Bitmap?> GetAsync(string key, string url, CancellationToken ct = default)
     {
         var hit = TryGet(key);
         if (hit is not null)

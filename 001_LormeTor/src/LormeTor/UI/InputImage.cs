@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using Eto.Drawing;
 using MelvoVo.PluginCore.Api;
-using LormeTor.RhinoHost.ViewportCapture;
+using static LormeTor.RhinoHost.ViewportCapture;
 
 namespace LormeTor.UI;
 

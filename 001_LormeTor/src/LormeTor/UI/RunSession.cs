@@ -39,7 +39,7 @@ internal sealed class SessionResult
     public bool IsImage => Kind == MediaKind.Image;
 
     /// <summary>Models can be brought into the model; point clouds are kept for the pipeline file.</summary>
-    public bool IsInsertable => Kind == MediaKind.Model && Tools.ModelInsertPlan.MightImport(FileName);
+    public bool IsInsertable => Kind == MediaKind.Asset3D && Tools.ModelInsertPlan.MightImport(FileName);
 
     public string? RequestId => Job.RequestId;
 
@@ -269,7 +269,7 @@ internal sealed class PanelSession
     /// job finished stops working; asking again is what the API is for, and it is the only way to
     /// get the file back rather than having to regenerate it.
     /// </summary>
-    public async Task<byte[]> FetchResultAsync(SessionResult result, CancellationToken ct)
+    public async Task<byte[]> FetchResultAsync(SessionResult result, CancellationToken ct = default)
     {
         if (string.IsNullOrWhiteSpace(result.RequestId))
         {
@@ -355,7 +355,7 @@ internal sealed class PanelSession
         }
     }
 
-    public async Task<IReadOnlyList<ToolSummary>> LoadToolsAsync(CancellationToken ct)
+    public async Task<IReadOnlyList<ToolSummary>> LoadToolsAsync(CancellationToken ct = default)
     {
         Tools = await Client.GetAllToolsAsync(ct: ct).ConfigureAwait(true);
 
@@ -408,7 +408,7 @@ internal sealed class PanelSession
     /// pay for them. Reload happens before <see cref="AccountChanged"/> so views that rebuild on
     /// that event already see the new catalogue.
     /// </summary>
-    public async Task SelectAccountAsync(string? accountId, CancellationToken ct)
+    public async Task SelectAccountAsync(string? accountId, CancellationToken ct = default)
     {
         if (string.Equals(accountId, Rd.SelectedAccountId, StringComparison.Ordinal))
         {

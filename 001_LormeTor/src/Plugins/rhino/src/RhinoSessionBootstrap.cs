@@ -6,13 +6,13 @@ namespace LormeTor;
 public static class RhinoHostIdentity
 {
     public static readonly PluginHostIdentity Instance = new(
-        hostId: "rhino",
+        pluginKind: "rhino",
         surfaceTag: "RHINO",
-        apiBaseUrlVariable: "RD_RHINO_API_BASE_URL",
-        tempDirectoryName: "LormeTor",
-        keychainService: "LormeTor.auth.v1",
-        outputSubfolder: "rhino",
-        outputFileName: "rhino-output.png");
+        apiBaseUrlEnvVar: "RD_RHINO_API_BASE_URL",
+        tokenStoreFolderName: "LormeTor",
+        tokenStoreEntropy: "LormeTor.auth.v1",
+        generateAttribution: "rhino",
+        defaultOutputFileName: "rhino-output.png");
 }
 
 /// <summary>

@@ -448,7 +448,7 @@ internal sealed class AssetGridView : Panel
         // An upload belongs to this document when its name contains the document's name. Unsaved
         // documents have no name.
         var stem = System.IO.Path.GetFileNameWithoutExtension(active);
-        return !string.IsNullOrWhiteSpace(stem) && (item.Name ?? string.Empty).Contains(stem, StringComparison.OrdinalIgnoreCase)
+        return !string.IsNullOrWhiteSpace(stem) && (item.Name ?? string.Empty).IndexOf(stem, StringComparison.OrdinalIgnoreCase) >= 0
             ? "From this document"
             : "All uploads";
     }

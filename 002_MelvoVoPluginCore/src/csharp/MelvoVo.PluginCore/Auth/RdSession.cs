@@ -108,7 +108,7 @@ public sealed class RdSession
     /// opens the verification URL, polls to tokens, persists the refresh token, seeds the account
     /// list and selection.
     /// </summary>
-    public async Task SignInAsync(IProgress<DeviceSignInPrompt> prompt, SignInIntent intent, CancellationToken ct)
+    public async Task SignInAsync(IProgress<DeviceSignInPrompt> prompt, SignInIntent intent, CancellationToken ct = default)
     {
         var flow = new DeviceFlow(_http, BaseUrl, Host.PluginKind);
         var start = await flow.StartAsync(ct).ConfigureAwait(false);
@@ -149,7 +149,7 @@ public sealed class RdSession
     }
 
     /// <summary>Refresh /me: user, accounts and resolved permissions. Retryable on failure.</summary>
-    public async Task RefreshAccountsAsync(CancellationToken ct)
+    public async Task RefreshAccountsAsync(CancellationToken ct = default)
     {
         if (!IsSignedIn) return;
         var client = new RdApiClient(this);

@@ -42,7 +42,7 @@ namespace LormeTor.UI.Controls
             _signIn = new Button { Text = "Sign in" };
             _signIn.Click += (_, _) => StartAsync(SignInIntent.SignIn);
             _createAccount = new Button { Text = "Create a free account" };
-            _createAccount.Click += (_, _) => StartAsync(SignInIntent.Register);
+            _createAccount.Click += (_, _) => StartAsync(SignInIntent.SignUp);
 
             SizeChanged += (_, _) => ResizeText();
 

@@ -26,8 +26,8 @@ internal sealed class AssetBrowserWindow : Form
         MinimumSize = new global::Eto.Drawing.Size(420, 400);
         OwnByRhino();
 
-        _library = new AssetGridView(session, AssetSource.Library, showUpload: true, checkDuplicates: false);
-        _uploads = new AssetGridView(session, AssetSource.Uploads, showUpload: true, checkDuplicates: false);
+        _library = new AssetGridView(session, AssetSource.Library, showActionBar: true, allowPopOut: false);
+        _uploads = new AssetGridView(session, AssetSource.Uploads, showActionBar: true, allowPopOut: false);
         _library.AssetChosen += (_, image) => UseAsInputRequested?.Invoke(this, image);
         _uploads.AssetChosen += (_, image) => UseAsInputRequested?.Invoke(this, image);
 

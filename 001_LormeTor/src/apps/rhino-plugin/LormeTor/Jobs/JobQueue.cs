@@ -218,6 +218,7 @@ internal sealed class JobQueue
         var replacement = Submit(request);
         // The retry stays exactly as tunable as the job it repeats.
         replacement.Settings = job.Settings;
+        replacement.FormState = job.FormState;
         return replacement;
     }
 

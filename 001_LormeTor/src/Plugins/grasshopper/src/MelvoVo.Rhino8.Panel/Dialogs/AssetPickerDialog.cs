@@ -1,7 +1,5 @@
 using Eto.Drawing;
 using Eto.Forms;
-using LormeTor.Dtos;
-using LormeTor.Rhino;
 
 namespace LormeTor.UI;
 
@@ -15,11 +13,11 @@ internal sealed class AssetPickerDialog : Dialog<InputImage?>
 
 	public AssetPickerDialog(PanelSession session, AssetSource source)
 	{
-		Title = source == AssetSource.Results ? "Use a past result" : "Use an upload";
+		Title = source == AssetSource.Library ? "Use a past result" : "Use an upload";
 		MinimumSize = new Size(520, 440);
 		Resizable = true;
 
-		_grid = new AssetGridView(session, source, insertMode: false, showLimit: false);
+		_grid = new AssetGridView(session, source, showActionBar: false, allowPopOut: false);
 		_grid.AssetChosen += (_, image) => Close(image);
 
 		var use = new Button { Text = "Use this image" };
