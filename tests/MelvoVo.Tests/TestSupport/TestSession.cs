@@ -13,21 +13,14 @@ namespace MelvoVo.Tests.TestSupport;
 /// </summary>
 public static class TestSession
 {
-    /// <summary>The Rhino plug-in's host identity values (see RhinoSessionBootstrap).</summary>
-    public static readonly PluginHostIdentity Host = new(
-        pluginKind: "rhino",
-        generateAttribution: "rhino",
-        apiBaseUrlEnvVar: TestApi.BaseUrlVariable,
-        tokenStoreFolderName: "LormeTor",
-        tokenStoreEntropy: "LormeTor.auth.v1",
-        surfaceTag: "RHINO",
-        defaultOutputFileName: "rhino-output.png");
+    /// <summary>The Rhino plug-in's host identity.</summary>
+    public static PluginHostIdentity Host => LormeTor.RhinoHostIdentity.Instance;
 
     private static readonly HttpClient Browser = new();
     private static readonly object Gate = new();
     private static bool _configured;
 
-    /// <summary>The process-wide session, configured against the API stand-in with the DPAPI token store.</summary>
+    /// <summary>The process-wide session, wired as the plug-in wires it, against the API stand-in, with the DPAPI token store.</summary>
     public static RdSession Session
     {
         get
@@ -37,15 +30,31 @@ public static class TestSession
                 if (!_configured)
                 {
                     _ = TestApi.Server;
-                    RdSession.Configure(Host, new InMemorySelectedAccountStore());
-                    typeof(RdSession).GetField("_tokenStore", BindingFlags.Instance | BindingFlags.NonPublic)!
-                        .SetValue(RdSession.Instance, new TokenStore(new DpapiSecretStore(Host)));
+                    LormeTor.RhinoSessionBootstrap.EnsureConfigured();
+                    UseTokenStore(new TokenStore(new DpapiSecretStore(Host)));
                     _configured = true;
                 }
                 return RdSession.Instance;
             }
         }
     }
+
+    /// <summary>Signed out, with the token store this system gives the program (on Linux it refuses to save).
+    /// The next use of <see cref="Session"/> puts the DPAPI store back.</summary>
+    public static RdSession SignedOutWithPlatformStore()
+    {
+        var session = Session;
+        session.SignOut();
+        lock (Gate)
+        {
+            UseTokenStore(new TokenStore(Host));
+            _configured = false;
+        }
+        return session;
+    }
+
+    private static void UseTokenStore(TokenStore store) =>
+        typeof(RdSession).GetField("_tokenStore", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(RdSession.Instance, store);
 
     /// <summary>Signs in for real: the device code's verification URL is opened as a person's browser would.</summary>
     public static async Task<RdSession> SignInAsync()
