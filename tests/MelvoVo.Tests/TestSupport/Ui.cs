@@ -90,5 +90,13 @@ public sealed class TestHost : IDisposable
         return Rhino.History.Substring(from);
     }
 
+    /// <summary>The MelvoVo panel, opened with the MelvoVo command when it is not showing.</summary>
+    public LormeTor.UI.MelvoVoPanel OpenPanel()
+    {
+        if (!global::Rhino.UI.Panels.IsPanelVisible(LormeTor.UI.MelvoVoPanel.PanelId))
+            Type("MelvoVo", "MelvoVo panel opened.");
+        return global::Rhino.UI.Panels.GetPanel<LormeTor.UI.MelvoVoPanel>(global::Rhino.RhinoDoc.ActiveDoc);
+    }
+
     public void Dispose() => Rhino.Dispose();
 }
