@@ -63,9 +63,9 @@ public sealed class MelvoVoPanel : Panel
             Items = { new StackLayoutItem(_tabs, true), new StackLayoutItem(_statusStrip, false) },
         };
 
-        _session.AccountChanged += (_, _) => Application.Instance.AsyncInvoke(() => RefreshAll());
-        _session.ActivateCreateRequested += (_, _) => Application.Instance.AsyncInvoke(() => _tabs.SelectedPage = _createPage);
-        _session.ViewResultRequested += (_, result) => Application.Instance.AsyncInvoke(() => OpenResult(result));
+        _session.AccountChanged += OnAccountChanged;
+        _session.ActivateCreateRequested += OnActivateCreateRequested;
+        _session.ViewResultRequested += OnViewResultRequested;
         _session.Jobs.JobChanged += OnJobChanged;
         if (RdSession.Instance.IsSignedIn) _ = RestoreAsync();
     }
@@ -107,6 +107,25 @@ public sealed class MelvoVoPanel : Panel
         _account.Refresh();
         _library.RefreshSignedInState();
         _uploads.RefreshSignedInState();
+    }
+
+    private void OnAccountChanged(object? sender, EventArgs e) => Application.Instance.AsyncInvoke(() => RefreshAll());
+    private void OnActivateCreateRequested(object? sender, EventArgs e) => Application.Instance.AsyncInvoke(() => _tabs.SelectedPage = _createPage);
+    private void OnViewResultRequested(object? sender, SessionResult result) => Application.Instance.AsyncInvoke(() => OpenResult(result));
+
+    /// <summary>Rhino disposes a panel it re-creates; the shared session outlives it, so it lets go of it.</summary>
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing)
+        {
+            _session.AccountChanged -= OnAccountChanged;
+            _session.ActivateCreateRequested -= OnActivateCreateRequested;
+            _session.ViewResultRequested -= OnViewResultRequested;
+            _session.Jobs.JobChanged -= OnJobChanged;
+            _library.Dispose();
+            _uploads.Dispose();
+        }
+        base.Dispose(disposing);
     }
 
     /// <summary>The preview window, one per result. Generation stays in the panel.</summary>

@@ -177,6 +177,12 @@ public class Bitmap : Image
         g.DrawImage(image.Sd, new SD.Rectangle(0, 0, sd.Width, sd.Height));
     }
 
+    public Color GetPixel(int x, int y)
+    {
+        var c = sd.GetPixel(x, y);
+        return Color.FromArgb(c.R, c.G, c.B, c.A);
+    }
+
     public void Save(Stream stream, ImageFormat format) => sd.Save(stream, format switch
     {
         ImageFormat.Jpeg => SD.Imaging.ImageFormat.Jpeg,

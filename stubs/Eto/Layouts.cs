@@ -297,6 +297,9 @@ public class Drawable : Panel
 
     public event EventHandler<PaintEventArgs> Paint;
 
+    /// <summary>Stand-in test hook: what the last paint pass drew, as a screen would show it (null before one).</summary>
+    public Bitmap Painted { get; private set; }
+
     protected virtual void OnPaint(PaintEventArgs e) => Paint?.Invoke(this, e);
 
     public override void Invalidate()
@@ -311,9 +314,11 @@ public class Drawable : Panel
         try
         {
             if (Width <= 0 || Height <= 0) return;
-            using var frame = new Bitmap(Width, Height, PixelFormat.Format32bppRgba);
-            using var graphics = new Graphics(frame);
-            OnPaint(new PaintEventArgs(graphics, new RectangleF(0, 0, Width, Height)));
+            var frame = new Bitmap(Width, Height, PixelFormat.Format32bppRgba);
+            using (var graphics = new Graphics(frame))
+                OnPaint(new PaintEventArgs(graphics, new RectangleF(0, 0, Width, Height)));
+            Painted?.Dispose();
+            Painted = frame;
         }
         finally
         {

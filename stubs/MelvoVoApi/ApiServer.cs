@@ -377,7 +377,10 @@ public sealed class ApiServer : IDisposable
         }
         var files = parts.Where(p => p.Name == "files").ToList();
         var imageField = tool.Leaves.FirstOrDefault(f => (string)f["type"] is "IMG" or "IMGS");
-        var source = imageField is null ? null : InputImage(inputs[(string)imageField["fieldKey"]], files, caller.Account);
+        System.Drawing.Bitmap source = null;
+        string unreadable = null; // an image input that cannot be decoded is taken, then fails the run (charge refunded)
+        try { source = imageField is null ? null : InputImage(inputs[(string)imageField["fieldKey"]], files, caller.Account); }
+        catch (ApiError e) when (e.Code == "INVALID_INPUT") { unreadable = e.Message; }
 
         var count = NumResults(run);
         var total = tool.TokensPerResult * count;
@@ -393,7 +396,7 @@ public sealed class ApiServer : IDisposable
         _store.Jobs[job.Id] = job;
         if (!string.IsNullOrEmpty(key)) _store.IdempotencyKeys[replayKey] = job;
         Task.Delay(TimeSpan.FromSeconds((double)_store.Seed["run_seconds"]))
-            .ContinueWith(_ => { lock (_gate) Finish(job, tool, inputs, source, count); });
+            .ContinueWith(_ => { lock (_gate) Finish(job, tool, inputs, source, count, unreadable); });
         return Accepted(job);
     }
 
@@ -430,10 +433,11 @@ public sealed class ApiServer : IDisposable
     }
 
     /// <summary>Computes the outputs: the input scaled to the requested size (or a plain picture), or a box model following the input's shape.</summary>
-    private void Finish(Job job, Tool tool, JsonObject inputs, System.Drawing.Bitmap source, int count)
+    private void Finish(Job job, Tool tool, JsonObject inputs, System.Drawing.Bitmap source, int count, string unreadable = null)
     {
         try
         {
+            if (unreadable != null) throw new InvalidOperationException(unreadable);
             var seed = inputs.ToJsonString().GetHashCode();
             for (var i = 0; i < count; i++)
             {

@@ -27,6 +27,7 @@ public class PluginLoadTests
     public async Task Signed_out_every_tab_offers_sign_in_and_signing_in_ends_with_the_session_store_refusal()
     {
         TestSession.SignedOutWithPlatformStore();
+        PanelSession.Shared.RaiseAccountChanged();
         using var host = new TestHost();
         host.Type("MelvoVo", "MelvoVo panel opened.");
         var panel = Panels.GetPanel<MelvoVoPanel>(Rhino.RhinoDoc.ActiveDoc);
@@ -35,7 +36,7 @@ public class PluginLoadTests
         foreach (var page in Ui.Get(() => tabs.Pages.ToList()))
         {
             Ui.Run(() => tabs.SelectedPage = page);
-            Assert.Contains("Create a free account", Ui.Text(page));
+            Ui.WaitForText(page, "Create a free account");
             Assert.True(Ui.Button(page, "Sign in").Enabled, page.Text);
         }
 

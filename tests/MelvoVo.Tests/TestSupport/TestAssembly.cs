@@ -8,8 +8,13 @@ namespace MelvoVo.Tests.TestSupport;
 
 internal static class TestAssembly
 {
-    /// <summary>A fresh settings folder per run, so the plug-in's settings file (and DPAPI's keys) start empty.</summary>
+    /// <summary>Fresh settings and data folders per run, so the plug-in's settings file, its thumbnail cache
+    /// and DPAPI's keys start empty.</summary>
     [ModuleInitializer]
-    internal static void UseFreshSettingsFolder() =>
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "melvovo-tests-" + Guid.NewGuid().ToString("N")));
+    internal static void UseFreshSettingsFolder()
+    {
+        var run = Path.Combine(Path.GetTempPath(), "melvovo-tests-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(run, "config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(run, "data"));
+    }
 }

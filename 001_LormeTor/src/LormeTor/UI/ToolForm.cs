@@ -524,7 +524,8 @@ internal sealed class ToolForm
                     enumerable.Select(v => v?.ToString() ?? string.Empty),
                     StringComparer.Ordinal);
                 foreach (var box in boxes) box.Checked = wanted.Contains(box.Tag as string ?? string.Empty);
-            });
+            },
+            describe: () => string.Join(", ", boxes.Where(b => b.Checked == true).Select(b => b.Text)));
         return Stack(label, new Scrollable
         {
             Content = list,

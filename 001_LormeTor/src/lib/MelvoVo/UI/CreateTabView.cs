@@ -112,7 +112,8 @@ namespace LormeTor.UI
 
             _session.Jobs.JobChanged += OnJobChanged;
             _session.Jobs.ToolFieldsHashRefresher = RefreshToolFieldsHashAsync;
-            _session.AccountChanged += (_, _) => Application.Instance.AsyncInvoke(RefreshState);
+            // The cost preview and the token wall answer for the billed account, so they are asked again.
+            _session.AccountChanged += (_, _) => Application.Instance.AsyncInvoke(() => { RefreshState(); _ = RefreshCostAsync(); });
             _session.UseAsInputRequested += (_, image) => Application.Instance.AsyncInvoke(() => UseAsInput(image));
             RefreshState();
         }
@@ -631,7 +632,7 @@ namespace LormeTor.UI
                     ? "1 required field is empty: " + list + "."
                     : $"{missing.Count} required fields are empty: {list}.";
             }
-            _generateButton.Enabled = missing.Count == 0 && _tool is not null && !_session.Jobs.AtCapacity;
+            _generateButton.Enabled = missing.Count == 0 && _tool is not null && !_session.Jobs.AtCapacity && !_tokenWall.Visible;
         }
 
         private async Task RefreshCostAsync()
@@ -657,6 +658,7 @@ namespace LormeTor.UI
                 if (preview.CanRun)
                 {
                     _tokenWall.Show(null);
+                    RefreshValidation();
                 }
                 else
                 {
@@ -689,6 +691,7 @@ namespace LormeTor.UI
             _tokenWall.Show(cta);
             if (cta is not null)
             {
+                _generateButton.Enabled = false;
                 _validationPanel.Visible = false;
                 return;
             }

@@ -165,6 +165,8 @@ internal sealed class ToolBrowserDialog : Dialog<ToolSummary?>
     {
         _openKit = kit;
         _activeTab = "All";
+        _kitTitle.Text = kit.Label;
+        _kitDescription.Text = kit.Description ?? string.Empty;
         BuildTabRow(kit);
         Render();
     }

@@ -27,7 +27,8 @@ public sealed class MelvoVoSignInCommand : RhinoCommand
             CommandContext.Wait(() => RdSession.Instance.SignInAsync(new CommandLinePrompt(), CancellationToken.None));
 
             RhinoApp.WriteLine($"MelvoVo: signed in as {RdSession.Instance.CurrentUser?.Email ?? "(unknown)"}, billing to {RdSession.Instance.SelectedAccount?.DisplayName ?? "your personal account"}.");
-            // The panel shows the signed-out view until it hears the account changed.
+            // The panel shows the signed-out view until it hears the account changed, and lists the tools loaded here.
+            CommandContext.Wait(() => session.LoadToolsAsync(CancellationToken.None));
             session.RaiseAccountChanged();
             return Result.Success;
         }

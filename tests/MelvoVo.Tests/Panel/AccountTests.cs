@@ -1,0 +1,190 @@
+using System.Text.Json;
+using Eto.Forms;
+using LormeTor.UI;
+using MelvoVo.PluginCore.Auth;
+using MelvoVo.Tests.TestSupport;
+using Xunit;
+
+namespace MelvoVo.Tests.Panel;
+
+/// <summary>Load and restore, the Account tab and the status strip, as a person uses them in the panel.</summary>
+public class AccountTests
+{
+    private const string StripTip = "Renders are billed to this account.";
+
+    [Fact]
+    public async Task A_new_panel_restores_the_signed_in_account_and_states_it_in_the_command_line()
+    {
+        var session = await TestSession.ReadyAsync();
+        using var host = new TestHost();
+        MelvoVoPanel panel = null;
+        try
+        {
+            session.SetSelectedAccount("team_studio_north");
+            // What Rhino does when it (re)creates the docked panel; it disposes the one it replaces.
+            panel = Ui.Get(() => new MelvoVoPanel());
+
+            Assert.True(host.Rhino.WaitFor("MelvoVo: signed in, billing to Studio North.", Ui.Timeout), host.Rhino.History);
+            var strip = Ui.Find<DropDown>(panel, d => d.ToolTip == StripTip);
+            Ui.WaitUntil(() => strip.Enabled && Shown(strip) == "Studio North", "the strip to show Studio North");
+            Ui.WaitForText(Page(panel, "Create"), "Generate");
+        }
+        finally
+        {
+            if (panel != null) Ui.Run(panel.Dispose);
+            await BackToPersonalAsync();
+        }
+    }
+
+    [Fact]
+    public async Task The_account_picker_and_the_status_strip_switch_billing_and_each_shows_the_others_choice()
+    {
+        await TestSession.ReadyAsync();
+        using var host = new TestHost();
+        var panel = Announced(host);
+        try
+        {
+            var picker = Ui.Find<DropDown>(Page(panel, "Account"));
+            var strip = Ui.Find<DropDown>(panel, d => d.ToolTip == StripTip);
+            Ui.WaitUntil(() => Shown(picker) == "Personal (personal)" && Shown(strip) == "Personal", "personal in both pickers");
+            Assert.Contains("Get more tokens...", Ui.Text(Page(panel, "Account")));
+
+            Pick(picker, "Studio North (team)");
+            Ui.WaitUntil(() => Shown(strip) == "Studio North", "the strip to follow the Account tab");
+            Assert.Equal("team_studio_north", RdSession.Instance.SelectedAccountId);
+            var account = Ui.Text(Page(panel, "Account"));
+            Assert.Contains("Team token budgets are set by your account admin.", account);
+            Assert.DoesNotContain("Get more tokens...", account);
+
+            Pick(strip, "Personal");
+            Ui.WaitUntil(() => Shown(picker) == "Personal (personal)", "the Account tab to follow the strip");
+            Assert.Equal("personal", RdSession.Instance.SelectedAccountId);
+            Assert.Equal("personal", Settings().GetProperty("SelectedAccountId").GetString());
+        }
+        finally { await BackToPersonalAsync(); }
+    }
+
+    [Fact]
+    public async Task A_team_without_the_plugin_blocks_Create_until_billing_goes_back_to_personal()
+    {
+        await TestSession.ReadyAsync();
+        using var host = new TestHost();
+        var panel = Announced(host);
+        try
+        {
+            var strip = Ui.Find<DropDown>(panel, d => d.ToolTip == StripTip);
+            Pick(strip, "Acme Visuals");
+
+            var create = Page(panel, "Create");
+            Ui.WaitForText(create, "Plugin access not granted");
+            Assert.DoesNotContain("Generate", Ui.Text(create));
+            Ui.WaitUntil(() => Shown(strip) == "Acme Visuals (no access)", "the strip to say the team has no access");
+            Assert.Contains("This team has not granted the Rhino plugin.", Ui.Text(Page(panel, "Account")));
+            Assert.Contains("Library and Uploads stay open.", Ui.Text(create));
+
+            Ui.Click(create, "Bill to my account");
+            Ui.WaitForText(create, "Generate");
+            Assert.Equal("personal", RdSession.Instance.SelectedAccountId);
+            Ui.WaitUntil(() => Shown(strip) == "Personal", "the strip to show personal");
+            Assert.DoesNotContain("has not granted", Ui.Text(Page(panel, "Account")));
+        }
+        finally { await BackToPersonalAsync(); }
+    }
+
+    [Fact]
+    public async Task Signing_out_puts_the_sign_in_view_on_every_tab_and_the_strip_says_not_signed_in()
+    {
+        await TestSession.ReadyAsync();
+        using var host = new TestHost();
+        var panel = Announced(host);
+        try
+        {
+            var account = Page(panel, "Account");
+            Ui.WaitForText(account, "designer@studio.example");
+            Ui.Click(account, "Sign out");
+
+            Assert.False(RdSession.Instance.IsSignedIn);
+            var tabs = Ui.Find<TabControl>(panel);
+            foreach (var page in Ui.Get(() => tabs.Pages.ToList()))
+            {
+                Ui.Run(() => tabs.SelectedPage = page);
+                Ui.WaitForText(page, "Create a free account");
+                Assert.True(Ui.Button(page, "Sign in").Enabled, page.Text);
+            }
+            var strip = Ui.Find<DropDown>(panel, d => d.ToolTip == StripTip);
+            Ui.WaitUntil(() => Shown(strip) == "Not signed in" && !strip.Enabled, "the strip to say not signed in");
+        }
+        finally
+        {
+            await TestSession.ReadyAsync();
+            PanelSession.Shared.RaiseAccountChanged();
+            Ui.WaitForText(Page(panel, "Account"), "designer@studio.example");
+        }
+    }
+
+    [Fact]
+    public async Task Each_setting_on_the_Account_tab_is_written_to_the_settings_file()
+    {
+        await TestSession.ReadyAsync();
+        using var host = new TestHost();
+        var panel = Announced(host);
+        var account = Page(panel, "Account");
+        var settings = new[]
+        {
+            ("Save captures to Uploads", "SaveCapturesToUploads"),
+            ("Notify in the command line when a render finishes", "NotifyWhenFinished"),
+            ("Ask to insert 3D models when they finish", "OfferInsertWhenModelReady"),
+        };
+        foreach (var (text, key) in settings)
+        {
+            var box = Ui.Find<CheckBox>(account, c => c.Text == text);
+            var was = Ui.Get(() => box.Checked == true);
+            try
+            {
+                Ui.Run(() => box.Checked = !was);
+                Assert.Equal(!was, Settings().GetProperty(key).GetBoolean());
+            }
+            finally { Ui.Run(() => box.Checked = was); }
+            Assert.Equal(was, Settings().GetProperty(key).GetBoolean());
+        }
+    }
+
+    // The links (Manage connected devices, Privacy policy, Terms of service, Get more tokens...) hand the
+    // URL to the system's browser through Process.Start; on this system that fails quietly and leaves
+    // nothing a test can see without a hook, so they have no test here.
+
+    /// <summary>The host's panel, opened, and told about the session the gate signed in.</summary>
+    private static MelvoVoPanel Announced(TestHost host)
+    {
+        var panel = host.OpenPanel();
+        PanelSession.Shared.RaiseAccountChanged();
+        Ui.WaitForText(Page(panel, "Account"), "designer@studio.example");
+        return panel;
+    }
+
+    private static TabPage Page(MelvoVoPanel panel, string title) =>
+        Ui.Get(() => Ui.Find<TabControl>(panel).Pages.First(p => p.Text == title));
+
+    private static string Shown(DropDown list) => Ui.Get(() => (list.SelectedValue as ListItem)?.Text);
+
+    /// <summary>Picks the item a person reads as <paramref name="text"/>.</summary>
+    private static void Pick(DropDown list, string text) => Ui.Run(() =>
+    {
+        if (!list.Enabled) throw new InvalidOperationException("The list is disabled.");
+        var index = list.Items.ToList().FindIndex(item => item.Text == text);
+        list.SelectedIndex = index >= 0 ? index : throw new InvalidOperationException($"No \"{text}\" in the list.");
+    });
+
+    private static JsonElement Settings()
+    {
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LormeTor", "panel-settings.json");
+        using var json = JsonDocument.Parse(File.ReadAllText(path));
+        return json.RootElement.Clone();
+    }
+
+    private static async Task BackToPersonalAsync()
+    {
+        await TestSession.ReadyAsync();
+        PanelSession.Shared.RaiseAccountChanged();
+    }
+}
