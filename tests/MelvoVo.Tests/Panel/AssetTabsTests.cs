@@ -15,7 +15,7 @@ public class AssetTabsTests
     public async Task Library_filters_narrow_the_grid_once_applied_and_Clear_all_shows_everything_again()
     {
         using var host = new TestHost();
-        var library = Open(await ReadyPanelAsync(host), "Library");
+        var library = Open(await host.ReadyPanelAsync(), "Library");
         var all = LibraryTiles(Loaded(library)).Count;
         Ui.Run(() => Ui.Find<Expander>(library).Expanded = true);
         var family = Ui.Find<DropDown>(library, d => d.ToolTip == "Narrow to one model family.");
@@ -45,7 +45,7 @@ public class AssetTabsTests
     public async Task Scrolling_near_the_end_of_the_Library_loads_the_next_page()
     {
         using var host = new TestHost();
-        var panel = await ReadyPanelAsync(host);
+        var panel = await host.ReadyPanelAsync();
         // The seed holds fewer items than a page: a team's library is filled past one, leaving Personal's as it was.
         const string team = "team_studio_north";
         TestApi.Server.SetBalance(TestSession.Session.CurrentUser.Uid, team, 500);
@@ -71,7 +71,7 @@ public class AssetTabsTests
     public async Task Save_as_writes_the_selected_library_file_and_a_failed_save_says_why()
     {
         using var host = new TestHost();
-        var library = Open(await ReadyPanelAsync(host), "Library");
+        var library = Open(await host.ReadyPanelAsync(), "Library");
         var tile = ImageTiles(Loaded(library)).First();
         var (width, height) = SizeShownFor(library, tile);
         var folder = TempFolder();
@@ -96,7 +96,7 @@ public class AssetTabsTests
     public async Task A_run_from_Create_shows_under_This_session_where_View_opens_it_and_Send_puts_it_in_Uploads()
     {
         using var host = new TestHost();
-        var panel = await ReadyPanelAsync(host);
+        var panel = await host.ReadyPanelAsync();
         var create = Open(panel, "Create");
         PickTool(create, "tool_concept", "Avoid");
         Ui.Run(() => Ui.Find<TextArea>(create).Text = "a lamp on a desk");
@@ -135,7 +135,7 @@ public class AssetTabsTests
     public async Task A_library_image_used_as_input_gives_a_3D_run_whose_This_session_model_Insert_places_in_the_document()
     {
         using var host = new TestHost();
-        var panel = await ReadyPanelAsync(host);
+        var panel = await host.ReadyPanelAsync();
         var create = Open(panel, "Create");
         PickTool(create, "tool_model", "Mesh quality");
         var library = Open(panel, "Library");
@@ -185,7 +185,7 @@ public class AssetTabsTests
         var model = "chair-" + Guid.NewGuid().ToString("N").Substring(0, 8);
         File.WriteAllText(Path.Combine(folder, model + ".obj"), "v 0 0 0\nv 1 0 0\nv 0 1 1\nf 1 2 3\n");
         using var host = new TestHost(Path.Combine(folder, model + ".obj"));
-        var panel = await ReadyPanelAsync(host);
+        var panel = await host.ReadyPanelAsync();
         PickTool(Open(panel, "Create"), "tool_render", "Creativity");
         var uploads = Open(panel, "Uploads");
         Loaded(uploads, "Loading your uploads");
@@ -218,7 +218,7 @@ public class AssetTabsTests
     public async Task The_pop_out_window_shows_Library_and_Uploads_and_Use_as_input_from_it_reaches_Create()
     {
         using var host = new TestHost();
-        var panel = await ReadyPanelAsync(host);
+        var panel = await host.ReadyPanelAsync();
         var create = Open(panel, "Create");
         PickTool(create, "tool_render", "Creativity");
         var opened = new List<Window>();
@@ -256,16 +256,6 @@ public class AssetTabsTests
     }
 
     // ---- acting on the panel
-
-    /// <summary>Signed in with the tools loaded, and the panel told so, as signing in from the panel does.</summary>
-    private static async Task<MelvoVoPanel> ReadyPanelAsync(TestHost host)
-    {
-        await TestSession.ReadyAsync();
-        await PanelSession.Shared.LoadToolsAsync();
-        var panel = host.OpenPanel();
-        Ui.Run(PanelSession.Shared.RaiseAccountChanged);
-        return panel;
-    }
 
     /// <summary>Brings a tab forward afresh (by way of Account), as clicking it from another tab does.</summary>
     private static TabPage Open(Control panel, string name)

@@ -264,11 +264,7 @@ public class CreateInputsTests
     /// <summary>Signed in with tokens, the panel open on Create, its first tool's form built.</summary>
     private static async Task<TabPage> OpenCreateAsync(TestHost host)
     {
-        await TestSession.ReadyAsync();
-        var panel = host.OpenPanel();
-        await PanelSession.Shared.LoadToolsAsync(); // what a sign-in does, then it tells the panel
-        Ui.Run(PanelSession.Shared.RaiseAccountChanged);
-        var tabs = Ui.Find<TabControl>(panel);
+        var tabs = Ui.Find<TabControl>(await host.ReadyPanelAsync());
         var create = Ui.Get(() => tabs.Pages[0]);
         Ui.Run(() => tabs.SelectedPage = create);
         Ui.WaitUntil(() => Ui.All<DropDown>(create, IsPicker).FirstOrDefault() is { Enabled: true } p

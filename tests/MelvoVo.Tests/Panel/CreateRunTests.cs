@@ -75,7 +75,7 @@ public class CreateRunTests
         }
         finally
         {
-            ClearJobStrip(create);
+            TestHost.ClearJobStrip(create);
             TestApi.Server.SetBalance(uid, "personal", 1000);
         }
     }
@@ -116,7 +116,7 @@ public class CreateRunTests
         {
             Window.Opened -= onOpened;
             if (opened != null) Ui.Run(opened.Close);
-            ClearJobStrip(create);
+            TestHost.ClearJobStrip(create);
         }
     }
 
@@ -157,7 +157,7 @@ public class CreateRunTests
         finally
         {
             FileDialog.Answer = null;
-            ClearJobStrip(create);
+            TestHost.ClearJobStrip(create);
             File.Delete(broken);
         }
     }
@@ -221,7 +221,7 @@ public class CreateRunTests
         {
             Window.Opened -= onOpened;
             if (window != null) Ui.Run(window.Close);
-            ClearJobStrip(create);
+            TestHost.ClearJobStrip(create);
         }
     }
 
@@ -231,16 +231,11 @@ public class CreateRunTests
     /// and <paramref name="tool"/> picked in the tool picker (its form shows <paramref name="fieldLabel"/>).</summary>
     private static async Task<Control> OpenToolAsync(TestHost host, string tool, string fieldLabel, long tokens = 1000)
     {
-        await TestSession.ReadyAsync(tokens);
-        // What the program does after a sign-in: load the account's tools, then tell the panel.
-        if (PanelSession.Shared.Tools.Count == 0) await PanelSession.Shared.LoadToolsAsync();
-        PanelSession.Shared.RaiseAccountChanged();
-        var panel = host.OpenPanel();
-        var tabs = Ui.Find<TabControl>(panel);
+        var tabs = Ui.Find<TabControl>(await host.ReadyPanelAsync(tokens));
         Ui.Run(() => tabs.SelectedIndex = 0);
         var create = Ui.Get(() => tabs.Pages[0]);
         Ui.WaitUntil(() => Picker(create) is { Enabled: true }, "the tool picker");
-        ClearJobStrip(create);
+        TestHost.ClearJobStrip(create);
         PickTool(create, tool, fieldLabel);
         return create;
     }
@@ -269,11 +264,4 @@ public class CreateRunTests
         Ui.All<DropDown>(create, d => d.Items.Any(i => i.Text == Concept)).FirstOrDefault();
 
     private static TextArea PromptBox(Control create) => Ui.Find<TextArea>(create);
-
-    /// <summary>Dismisses (or stops watching) every job the strip shows, as a person tidying up.</summary>
-    private static void ClearJobStrip(Control create) => Ui.WaitUntil(() =>
-    {
-        Ui.All<Button>(create, b => b.Text is "Dismiss" or "Stop watching").FirstOrDefault()?.PerformClick();
-        return PanelSession.Shared.Jobs.Jobs.Count == 0;
-    }, "an empty job strip");
 }

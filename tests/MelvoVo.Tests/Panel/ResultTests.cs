@@ -75,7 +75,7 @@ public class ResultTests
         {
             FileDialog.Answer = null;
             File.Delete(saveTo);
-            ClearJobStrip(create);
+            TestHost.ClearJobStrip(create);
         }
     }
 
@@ -117,7 +117,7 @@ public class ResultTests
             Dialog.Answer = null;
             PluginSettings.OfferInsertWhenModelReady = true;
             CancelCommand(host);
-            ClearJobStrip(create);
+            TestHost.ClearJobStrip(create);
         }
     }
 
@@ -150,7 +150,7 @@ public class ResultTests
         {
             Dialog.Answer = null;
             CancelCommand(host);
-            ClearJobStrip(create);
+            TestHost.ClearJobStrip(create);
         }
     }
 
@@ -198,7 +198,7 @@ public class ResultTests
         {
             Dialog.Answer = null;
             Ui.Click(create, "Capture"); // the field holds a capture again, as the other tests find it
-            ClearJobStrip(create);
+            TestHost.ClearJobStrip(create);
         }
     }
 
@@ -207,15 +207,11 @@ public class ResultTests
     /// <summary>Signed in with tokens, the panel open on Create with <paramref name="tool"/> picked and its image captured.</summary>
     private static async Task<Control> OpenToolAsync(TestHost host, string tool, string imageLabel)
     {
-        await TestSession.ReadyAsync();
-        // What the program does after a sign-in: load the account's tools, then tell the panel.
-        if (PanelSession.Shared.Tools.Count == 0) await PanelSession.Shared.LoadToolsAsync();
-        PanelSession.Shared.RaiseAccountChanged();
-        var tabs = Ui.Find<TabControl>(host.OpenPanel());
+        var tabs = Ui.Find<TabControl>(await host.ReadyPanelAsync());
         Ui.Run(() => tabs.SelectedIndex = 0);
         var create = Ui.Get(() => tabs.Pages[0]);
         Ui.WaitUntil(() => Picker(create) is { Enabled: true }, "the tool picker");
-        ClearJobStrip(create);
+        TestHost.ClearJobStrip(create);
         Ui.Run(() => Picker(create).SelectedKey = Picker(create).Items.First(i => i.Text == tool).Key);
         Ui.WaitUntil(() => Ui.All<GroupBox>(create, g => g.Text == imageLabel).Count > 0, $"the {tool} form");
         if (Ui.Get(() => PrimarySlot(create).IsEmpty)) Ui.Click(create, "Capture");
@@ -282,13 +278,6 @@ public class ResultTests
         host.Rhino.Type("!");
         host.Rhino.WaitForIdle(Ui.Timeout);
     }
-
-    /// <summary>Dismisses every job the strip shows, as a person tidying up.</summary>
-    private static void ClearJobStrip(Control create) => Ui.WaitUntil(() =>
-    {
-        Ui.All<Button>(create, b => b.Text is "Dismiss" or "Stop watching").FirstOrDefault()?.PerformClick();
-        return PanelSession.Shared.Jobs.Jobs.Count == 0;
-    }, "an empty job strip");
 
     /// <summary>Windows opened with Show while a test runs (closed when it ends).</summary>
     private sealed class OpenedWindows : IDisposable

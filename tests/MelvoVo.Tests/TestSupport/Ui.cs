@@ -98,5 +98,23 @@ public sealed class TestHost : IDisposable
         return global::Rhino.UI.Panels.GetPanel<LormeTor.UI.MelvoVoPanel>(global::Rhino.RhinoDoc.ActiveDoc);
     }
 
+    /// <summary>Signed in with <paramref name="tokens"/> to spend and the panel open, told of it as a sign-in
+    /// from the panel tells it: the account's tools loaded, then the account change announced.</summary>
+    public async Task<LormeTor.UI.MelvoVoPanel> ReadyPanelAsync(long tokens = 1000)
+    {
+        await TestSession.ReadyAsync(tokens);
+        await LormeTor.UI.PanelSession.Shared.LoadToolsAsync();
+        var panel = OpenPanel();
+        Ui.Run(LormeTor.UI.PanelSession.Shared.RaiseAccountChanged);
+        return panel;
+    }
+
+    /// <summary>Dismisses (or stops watching) every job Create's strip shows, as a person tidying up.</summary>
+    public static void ClearJobStrip(Control create) => Ui.WaitUntil(() =>
+    {
+        Ui.All<Button>(create, b => b.Text is "Dismiss" or "Stop watching").FirstOrDefault()?.PerformClick();
+        return LormeTor.UI.PanelSession.Shared.Jobs.Jobs.Count == 0;
+    }, "an empty job strip");
+
     public void Dispose() => Rhino.Dispose();
 }
