@@ -45,6 +45,10 @@ public sealed class MelvoVoPanel : Panel
         _uploads.AssetChosen += (_, image) => UseAsInput(image);
         _library.PopOutRequested += (_, _) => OpenAssetBrowser(AssetSource.Library);
         _uploads.PopOutRequested += (_, _) => OpenAssetBrowser(AssetSource.Uploads);
+        // A sign-in from any tab does what Create's does: accounts and tools loaded, then the change announced.
+        _library.SignedIn += (_, _) => _create.AfterSignInAsync();
+        _uploads.SignedIn += (_, _) => _create.AfterSignInAsync();
+        _account.SignedIn += (_, _) => _create.AfterSignInAsync();
 
         _createPage = new TabPage { Text = "Create", Content = _create };
         _libraryPage = new TabPage { Text = "Library", Content = _library };

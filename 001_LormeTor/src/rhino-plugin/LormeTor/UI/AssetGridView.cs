@@ -249,6 +249,9 @@ internal sealed class AssetGridView : Panel
     /// <summary>Raised when the user asks for this gallery to open in its own window.</summary>
     public event EventHandler? PopOutRequested;
 
+    /// <summary>Raised when a sign-in from this gallery has finished; with nobody listening, the account change is announced.</summary>
+    public event EventHandler? SignedIn;
+
     public void RefreshSignedInState()
     {
         if (_bodyHost is null)
@@ -270,7 +273,11 @@ internal sealed class AssetGridView : Panel
                     ? "Sign in to browse everything you have generated, and to reuse any of it as the input for a new render."
                     : "Sign in to reuse your uploaded images, and to keep your Rhino viewport captures for later.");
 
-            signedOut.SignedIn += (_, _) => _session.RaiseAccountChanged();
+            signedOut.SignedIn += (_, _) =>
+            {
+                if (SignedIn is null) _session.RaiseAccountChanged();
+                else SignedIn(this, EventArgs.Empty);
+            };
             _signedOutBody = signedOut;
         }
 

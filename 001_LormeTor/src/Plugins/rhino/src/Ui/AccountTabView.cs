@@ -27,9 +27,12 @@ internal sealed class AccountTabView : Panel
     {
         var view = new SignedOutView(_session,
             "Sign in to render Rhino viewports, pick which account your renders are billed to, and manage this device.");
-        view.SignedIn += (_, _) => _session.RaiseAccountChanged();
+        view.SignedIn += (_, _) => SignedIn?.Invoke(this, EventArgs.Empty);
         return view;
     }
+
+    /// <summary>Raised when a sign-in from this tab has finished.</summary>
+    public event EventHandler? SignedIn;
 
     private Panel _bodyHost;
 
