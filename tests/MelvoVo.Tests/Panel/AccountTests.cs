@@ -13,14 +13,53 @@ public class AccountTests
     private const string StripTip = "Renders are billed to this account.";
 
     [Fact]
+    public async Task Signing_in_from_the_Library_loads_the_tools_for_Create_and_the_Library_filters()
+    {
+        using var host = new TestHost();
+        var panel = host.OpenPanel();
+        TestHost.SignOut(panel);
+        using var catalogue = new CatalogueLoad();
+        var library = Page(panel, "Library");
+        Ui.Run(() => Ui.Find<TabControl>(panel).SelectedPage = library);
+
+        await TestHost.SignInFromAsync(library);
+
+        catalogue.Wait();
+        var create = Page(panel, "Create");
+        TestHost.WaitForTools(create);
+        Assert.True(Ui.Get(() => Ui.Button(create, "Generate").Enabled));
+        Ui.Run(() => Ui.Find<Expander>(library).Expanded = true);
+        var tools = Ui.Find<DropDown>(library, d => d.ToolTip == "Narrow to one tool.");
+        Ui.WaitUntil(() => tools.Items.Any(i => i.Text == "Render from Viewport"), "the tools in the Library's Tool filter");
+    }
+
+    [Fact]
+    public async Task Create_a_free_account_signs_the_new_user_in_with_the_tools()
+    {
+        using var host = new TestHost();
+        var panel = host.OpenPanel();
+        TestHost.SignOut(panel);
+        var email = "new-" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@studio.example";
+        try
+        {
+            var create = Page(panel, "Create");
+            await TestHost.SignInFromAsync(create, "Create a free account", email);
+
+            Ui.WaitForText(Page(panel, "Account"), email);
+            TestHost.WaitForTools(create);
+        }
+        finally { TestHost.SignOut(panel); }
+    }
+
+    [Fact]
     public async Task A_new_panel_restores_the_signed_in_account_and_states_it_in_the_command_line()
     {
-        var session = await TestSession.ReadyAsync();
         using var host = new TestHost();
+        var first = await host.ReadyPanelAsync();
         MelvoVoPanel panel = null;
         try
         {
-            session.SetSelectedAccount("team_studio_north");
+            Pick(Ui.Find<DropDown>(first, d => d.ToolTip == StripTip), "Studio North");
             // What Rhino does when it (re)creates the docked panel; it disposes the one it replaces.
             panel = Ui.Get(() => new MelvoVoPanel());
 
@@ -32,16 +71,15 @@ public class AccountTests
         finally
         {
             if (panel != null) Ui.Run(panel.Dispose);
-            await BackToPersonalAsync();
+            BackToPersonal(first);
         }
     }
 
     [Fact]
     public async Task The_account_picker_and_the_status_strip_switch_billing_and_each_shows_the_others_choice()
     {
-        await TestSession.ReadyAsync();
         using var host = new TestHost();
-        var panel = Announced(host);
+        var panel = await host.ReadyPanelAsync();
         try
         {
             var picker = Ui.Find<DropDown>(Page(panel, "Account"));
@@ -61,15 +99,14 @@ public class AccountTests
             Assert.Equal("personal", RdSession.Instance.SelectedAccountId);
             Assert.Equal("personal", Settings().GetProperty("SelectedAccountId").GetString());
         }
-        finally { await BackToPersonalAsync(); }
+        finally { BackToPersonal(panel); }
     }
 
     [Fact]
     public async Task A_team_without_the_plugin_blocks_Create_until_billing_goes_back_to_personal()
     {
-        await TestSession.ReadyAsync();
         using var host = new TestHost();
-        var panel = Announced(host);
+        var panel = await host.ReadyPanelAsync();
         try
         {
             var strip = Ui.Find<DropDown>(panel, d => d.ToolTip == StripTip);
@@ -88,47 +125,35 @@ public class AccountTests
             Ui.WaitUntil(() => Shown(strip) == "Personal", "the strip to show personal");
             Assert.DoesNotContain("has not granted", Ui.Text(Page(panel, "Account")));
         }
-        finally { await BackToPersonalAsync(); }
+        finally { BackToPersonal(panel); }
     }
 
     [Fact]
     public async Task Signing_out_puts_the_sign_in_view_on_every_tab_and_the_strip_says_not_signed_in()
     {
-        await TestSession.ReadyAsync();
         using var host = new TestHost();
-        var panel = Announced(host);
-        try
-        {
-            var account = Page(panel, "Account");
-            Ui.WaitForText(account, "designer@studio.example");
-            Ui.Click(account, "Sign out");
+        var panel = await host.ReadyPanelAsync();
+        var account = Page(panel, "Account");
+        Ui.WaitForText(account, "designer@studio.example");
+        Ui.Click(account, "Sign out");
 
-            Assert.False(RdSession.Instance.IsSignedIn);
-            var tabs = Ui.Find<TabControl>(panel);
-            foreach (var page in Ui.Get(() => tabs.Pages.ToList()))
-            {
-                Ui.Run(() => tabs.SelectedPage = page);
-                Ui.WaitForText(page, "Create a free account");
-                Assert.True(Ui.Button(page, "Sign in").Enabled, page.Text);
-            }
-            var strip = Ui.Find<DropDown>(panel, d => d.ToolTip == StripTip);
-            Ui.WaitUntil(() => Shown(strip) == "Not signed in" && !strip.Enabled, "the strip to say not signed in");
-        }
-        finally
+        Assert.False(RdSession.Instance.IsSignedIn);
+        var tabs = Ui.Find<TabControl>(panel);
+        foreach (var page in Ui.Get(() => tabs.Pages.ToList()))
         {
-            await TestSession.ReadyAsync();
-            PanelSession.Shared.RaiseAccountChanged();
-            Ui.WaitForText(Page(panel, "Account"), "designer@studio.example");
+            Ui.Run(() => tabs.SelectedPage = page);
+            Ui.WaitForText(page, "Create a free account");
+            Assert.True(Ui.Button(page, "Sign in").Enabled, page.Text);
         }
+        var strip = Ui.Find<DropDown>(panel, d => d.ToolTip == StripTip);
+        Ui.WaitUntil(() => Shown(strip) == "Not signed in" && !strip.Enabled, "the strip to say not signed in");
     }
 
     [Fact]
     public async Task Each_setting_on_the_Account_tab_is_written_to_the_settings_file()
     {
-        await TestSession.ReadyAsync();
         using var host = new TestHost();
-        var panel = Announced(host);
-        var account = Page(panel, "Account");
+        var account = Page(await host.ReadyPanelAsync(), "Account");
         var settings = new[]
         {
             ("Save captures to Uploads", "SaveCapturesToUploads"),
@@ -153,15 +178,6 @@ public class AccountTests
     // URL to the system's browser through Process.Start; on this system that fails quietly and leaves
     // nothing a test can see without a hook, so they have no test here.
 
-    /// <summary>The host's panel, opened, and told about the session the gate signed in.</summary>
-    private static MelvoVoPanel Announced(TestHost host)
-    {
-        var panel = host.OpenPanel();
-        PanelSession.Shared.RaiseAccountChanged();
-        Ui.WaitForText(Page(panel, "Account"), "designer@studio.example");
-        return panel;
-    }
-
     private static TabPage Page(MelvoVoPanel panel, string title) =>
         Ui.Get(() => Ui.Find<TabControl>(panel).Pages.First(p => p.Text == title));
 
@@ -182,9 +198,11 @@ public class AccountTests
         return json.RootElement.Clone();
     }
 
-    private static async Task BackToPersonalAsync()
+    /// <summary>Bills the personal account again with the status strip, as the other tests expect to find it.</summary>
+    private static void BackToPersonal(MelvoVoPanel panel)
     {
-        await TestSession.ReadyAsync();
-        PanelSession.Shared.RaiseAccountChanged();
+        var strip = Ui.Find<DropDown>(panel, d => d.ToolTip == StripTip);
+        if (Shown(strip) != "Personal") Pick(strip, "Personal");
+        Ui.WaitUntil(() => RdSession.Instance.SelectedAccountId == "personal" && Shown(strip) == "Personal", "billing to personal");
     }
 }

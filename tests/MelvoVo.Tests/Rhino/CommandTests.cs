@@ -12,18 +12,25 @@ using Xunit;
 namespace MelvoVo.Tests.RhinoSide;
 
 /// <summary>
-/// The seven Rhino commands typed at the host's command line. MelvoVo itself (toggling the panel) is
-/// covered by <see cref="PluginLoadTests"/>.
+/// The Rhino commands typed at the host's command line. MelvoVo itself (toggling the panel) is covered by
+/// <see cref="PluginLoadTests"/>, and MelvoVoInsertLast by the model offer the panel runs it from (ResultTests).
 /// </summary>
 public class CommandTests
 {
     [Fact]
-    public async Task SignIn_when_signed_in_says_so_with_the_account()
+    public async Task SignIn_signs_in_with_the_printed_link_the_panel_shows_Create_with_its_tools_and_a_second_run_says_so()
     {
-        var session = await TestSession.ReadyAsync();
         using var host = new TestHost();
+        var panel = host.OpenPanel();
+        TestHost.SignOut(panel);
+        using var catalogue = new CatalogueLoad();
 
-        host.Type("MelvoVoSignIn", $"MelvoVo: already signed in as {session.CurrentUser.Email}, billing to Personal.");
+        await host.SignInWithCommandAsync();
+
+        Assert.Contains("MelvoVo: signed in as designer@studio.example, billing to Personal.", host.Rhino.History);
+        catalogue.Wait();
+        TestHost.WaitForTools(Ui.Get(() => Ui.Find<Eto.Forms.TabControl>(panel).Pages[0]));
+        host.Type("MelvoVoSignIn", "MelvoVo: already signed in as designer@studio.example, billing to Personal.");
     }
 
     [Fact]
@@ -46,8 +53,8 @@ public class CommandTests
     [Fact]
     public async Task Account_lists_the_billing_targets_and_switches_by_a_partial_name()
     {
-        await TestSession.ReadyAsync();
         using var host = new TestHost();
+        await host.SignInWithCommandAsync();
         try
         {
             var shown = host.Type("MelvoVoAccount", "Account to bill to <Personal>");
@@ -67,9 +74,9 @@ public class CommandTests
     [Fact]
     public async Task Tool_takes_a_unique_partial_name_lists_an_ambiguous_one_and_refuses_no_match()
     {
-        await TestSession.ReadyAsync();
         using var state = new CommandState();
         using var host = new TestHost();
+        await host.SignInWithCommandAsync();
 
         host.Type("MelvoVoTool", "Tool id or name");
         host.Type("render", "MelvoVo: the active tool is Render from Viewport (tool_render).");
@@ -87,9 +94,9 @@ public class CommandTests
     [Fact]
     public async Task Capture_keeps_its_options_pins_only_the_selected_object_mirrors_it_to_Uploads_and_clears()
     {
-        await TestSession.ReadyAsync();
         using var state = new CommandState();
         using var host = new TestHost(TwoBoxesObj());
+        await host.SignInWithCommandAsync();
         UseTool(host, "render", "Render from Viewport");
 
         host.Type("MelvoVoCapture", "Capture the active viewport ( Grid=No SelectedObjectsOnly=No Clear )");
@@ -121,9 +128,9 @@ public class CommandTests
     [Fact]
     public async Task Generate_runs_the_image_tool_on_a_viewport_capture_to_an_image_of_the_requested_size()
     {
-        await TestSession.ReadyAsync();
         using var state = new CommandState();
         using var host = new TestHost();
+        await host.SignInWithCommandAsync();
         UseTool(host, "render", "Render from Viewport");
         var before = PanelSession.Shared.Jobs.Jobs;
 
@@ -141,9 +148,9 @@ public class CommandTests
     [Fact]
     public async Task Generate_refuses_when_the_capture_gives_no_image_for_a_required_input()
     {
-        await TestSession.ReadyAsync();
         using var state = new CommandState();
         using var host = new TestHost();
+        await host.SignInWithCommandAsync();
         UseTool(host, "upscale", "Upscale");
         host.Type("MelvoVoCapture", "Capture the active viewport");
         host.Type("SelectedObjectsOnly", "SelectedObjectsOnly=Yes");
@@ -152,55 +159,6 @@ public class CommandTests
 
         host.Type("MelvoVoGenerate", "MelvoVo: Upscale needs Image. Nothing was submitted.");
         Assert.Equal(before, PanelSession.Shared.Jobs.Jobs.Count);
-    }
-
-    [Fact]
-    public async Task InsertLast_places_a_3D_result_at_the_point_and_size_on_its_MelvoVo_sub_layer()
-    {
-        await TestSession.ReadyAsync();
-        using var state = new CommandState();
-        using var host = new TestHost();
-        UseTool(host, "3D", "Image to 3D Model");
-        var before = PanelSession.Shared.Jobs.Jobs;
-        host.Type("MelvoVoGenerate", "MelvoVo: Image to 3D Model is running");
-        var result = WaitForResult(PanelSession.Shared.Jobs.Jobs.Single(j => !before.Contains(j)));
-
-        var from = host.Rhino.History.Length;
-        var insert = PanelSession.Shared.InsertIntoDocumentAsync(result, _ => { });
-        Assert.True(host.Rhino.WaitFor("Insertion point for the model", Ui.Timeout, from), host.Rhino.History.Substring(from));
-        host.Type("10,20,0", "Longest dimension in mm");
-        host.Type("50", "MelvoVo: inserted 1 object, selected and on its own layer.");
-        await insert;
-
-        var doc = RhinoDoc.ActiveDoc;
-        var placed = Assert.Single(doc.Objects);
-        var box = placed.Geometry.GetBoundingBox(true);
-        var size = box.Max - box.Min;
-        Assert.Equal(50, Math.Max(size.X, Math.Max(size.Y, size.Z)), 6);
-        Assert.Equal((10.0, 20.0, 0.0), (Math.Round(box.Center.X, 6), Math.Round(box.Center.Y, 6), Math.Round(box.Min.Z, 6)));
-        Assert.Equal(doc.Layers.FindByFullPath("MelvoVo::Image to 3D Model", -1), placed.Attributes.LayerIndex);
-        Assert.Equal(2, placed.IsSelected(false));
-    }
-
-    [Fact]
-    public async Task A_model_in_a_format_Rhino_cannot_import_is_refused_and_InsertLast_finds_nothing_waiting()
-    {
-        await TestSession.ReadyAsync();
-        using var host = new TestHost();
-        // The API stand-in delivers models as OBJ only, so this run's output is listed as USDZ by hand.
-        var job = new GenerationJob("tool_model", "Image to 3D Model", null)
-        {
-            State = JobState.Succeeded,
-            Outputs = new[] { new GenerationOutput { Type = "ASSET_3D", MimeType = "model/vnd.usdz+zip", Url = TestApi.Server.BaseUrl + "/files/chair.usdz" } },
-        };
-        var said = new List<string>();
-
-        await PanelSession.Shared.InsertIntoDocumentAsync(new SessionResult(job, 0, null), said.Add);
-
-        Ui.WaitUntil(() => said.Count > 0, "the refusal");
-        Assert.Equal(new[] { "3D model results cannot be inserted into the model." }, said);
-        host.Type("MelvoVoInsertLast", "MelvoVo: there is no model waiting to be inserted.");
-        Assert.Empty(RhinoDoc.ActiveDoc.Objects);
     }
 
     private static void UseTool(TestHost host, string typed, string name)

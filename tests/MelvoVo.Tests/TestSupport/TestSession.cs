@@ -68,16 +68,6 @@ public static class TestSession
     /// <summary>The session, signed in first when it is not.</summary>
     public static async Task<RdSession> SignedInAsync() => Session.IsSignedIn ? Session : await SignInAsync();
 
-    /// <summary>Signed in, billing to the personal account, with <paramref name="tokens"/> free tokens left today.</summary>
-    public static async Task<RdSession> ReadyAsync(long tokens = 1000)
-    {
-        var session = await SignedInAsync();
-        if (session.CurrentUser == null) await session.RefreshAccountsAsync();
-        session.SetSelectedAccount("personal");
-        TestApi.Server.SetBalance(session.CurrentUser.Uid, "personal", tokens);
-        return session;
-    }
-
     /// <summary>What a person does with the sign-in link: opens it (an HTTP GET), which approves the device.</summary>
     public static async Task OpenInBrowserAsync(string url)
     {

@@ -98,15 +98,59 @@ public sealed class TestHost : IDisposable
         return global::Rhino.UI.Panels.GetPanel<LormeTor.UI.MelvoVoPanel>(global::Rhino.RhinoDoc.ActiveDoc);
     }
 
-    /// <summary>Signed in with <paramref name="tokens"/> to spend and the panel open, told of it as a sign-in
-    /// from the panel tells it: the account's tools loaded, then the account change announced.</summary>
+    /// <summary>The panel open and signed in afresh with its own "Sign in" (behind the one gate), billing to the
+    /// personal account with <paramref name="tokens"/> to spend. The program loads the tools and announces the account.</summary>
     public async Task<LormeTor.UI.MelvoVoPanel> ReadyPanelAsync(long tokens = 1000)
     {
-        await TestSession.ReadyAsync(tokens);
-        await LormeTor.UI.PanelSession.Shared.LoadToolsAsync();
+        var session = TestSession.Session;
         var panel = OpenPanel();
-        Ui.Run(LormeTor.UI.PanelSession.Shared.RaiseAccountChanged);
+        SignOut(panel);
+        session.SetSelectedAccount("personal");
+        var tabs = Ui.Find<TabControl>(panel);
+        var create = Ui.Get(() => tabs.SelectedPage = tabs.Pages[0]);
+        await SignInFromAsync(create);
+        WaitForTools(create);
+        TestApi.Server.SetBalance(session.CurrentUser.Uid, "personal", tokens);
         return panel;
+    }
+
+    /// <summary>Waits for Create to list the tools in its enabled picker, with Generate below it.</summary>
+    public static void WaitForTools(Control create) => Ui.WaitUntil(() =>
+        Ui.All<DropDown>(create, d => d.Enabled && d.Items.Any(i => i.Text == "Render from Viewport")).Count == 1 && Ui.Text(create).Contains("Generate"),
+        "Create with its tools");
+
+    /// <summary>Signed out with the Account tab's "Sign out" when the panel shows a session; then every tab offers sign-in.</summary>
+    public static void SignOut(LormeTor.UI.MelvoVoPanel panel)
+    {
+        var account = Ui.Get(() => Ui.Find<TabControl>(panel).Pages.First(p => p.Text == "Account"));
+        Ui.WaitUntil(() => Ui.Text(account) is var text && (text.Contains("Sign out") || text.Contains("Create a free account")), "the Account tab");
+        if (Ui.Text(account).Contains("Sign out")) Ui.Click(account, "Sign out");
+        Ui.WaitForText(account, "Create a free account");
+    }
+
+    /// <summary>Clicks <paramref name="button"/> on the sign-in view <paramref name="page"/> shows and approves the code it
+    /// shows in the browser, as the user with <paramref name="email"/> (the seed user when null).</summary>
+    public static async Task SignInFromAsync(Control page, string button = "Sign in", string email = null)
+    {
+        static bool IsCode(Label label) => label.Text?.Length == 9 && label.Text[4] == '-';
+        Ui.Click(page, button);
+        Ui.WaitUntil(() => Ui.All<Label>(page, IsCode).Count == 1, "the sign-in code");
+        var code = Ui.Find<Label>(page, IsCode).Text;
+        await TestSession.OpenInBrowserAsync(TestApi.Server.BaseUrl + "/device?user_code=" + code + (email == null ? "" : "&email=" + Uri.EscapeDataString(email)));
+    }
+
+    /// <summary>Signed in afresh with MelvoVoSignIn (behind the one gate), its printed link opened in the browser,
+    /// billing to the personal account with 1000 tokens to spend.</summary>
+    public async Task SignInWithCommandAsync()
+    {
+        var session = TestSession.Session;
+        session.SignOut();
+        session.SetSelectedAccount("personal");
+        var shown = Type("MelvoVoSignIn", "Waiting for approval...");
+        var from = Rhino.History.Length;
+        await TestSession.OpenInBrowserAsync(shown.Substring(shown.IndexOf("Approve it at ") + "Approve it at ".Length).Split(' ')[0]);
+        if (!Rhino.WaitFor("MelvoVo: signed in as", Ui.Timeout, from)) throw new TimeoutException("MelvoVoSignIn did not sign in:\n" + Rhino.History.Substring(from));
+        TestApi.Server.SetBalance(session.CurrentUser.Uid, "personal", 1000);
     }
 
     /// <summary>Dismisses (or stops watching) every job Create's strip shows, as a person tidying up.</summary>
@@ -117,4 +161,18 @@ public sealed class TestHost : IDisposable
     }, "an empty job strip");
 
     public void Dispose() => Rhino.Dispose();
+}
+
+/// <summary>Hears the program load the tool catalogue (its kits and tags follow every load of the tools).</summary>
+public sealed class CatalogueLoad : IDisposable
+{
+    private volatile bool _heard;
+
+    public CatalogueLoad() => LormeTor.UI.PanelSession.Shared.CurationChanged += OnChanged;
+
+    private void OnChanged(object sender, EventArgs e) => _heard = true;
+
+    public void Wait() => Ui.WaitUntil(() => _heard, "the tool catalogue to load");
+
+    public void Dispose() => LormeTor.UI.PanelSession.Shared.CurationChanged -= OnChanged;
 }
