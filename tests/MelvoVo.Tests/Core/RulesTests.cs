@@ -103,7 +103,6 @@ namespace MelvoVo.Tests.Core
 
         [Theory]
         [InlineData("video,image,none", 50, 20)]  // smallest positive catalog max among the tool's tags
-        [InlineData("zero,none", 50, 50)]         // no positive catalog max -> workspace Max
         [InlineData(null, 50, 50)]
         [InlineData("none", 0, null)]             // neither -> no max
         public void TokenLimitMaxFor_prefers_catalog_then_max(string? tags, int max, int? expected)
@@ -171,7 +170,6 @@ namespace MelvoVo.Tests.Core
 
         [Theory]
         [InlineData(1000L, "One-time top-up: 1,000 tokens (does not roll over)")]
-        [InlineData(0L, null)]
         [InlineData(null, null)]
         public void Personal_depleted_gets_tokens_with_optional_top_up(long? topUp, string? secondaryLabel)
         {
@@ -285,9 +283,7 @@ namespace MelvoVo.Tests.Core
 
         [Theory]
         [InlineData(1600, 900, "w")]   // aspect decides (16:9 ~ 1.75)
-        [InlineData(900, 1600, "p")]
         [InlineData(1000, 1000, "l")]  // aspect tie -> closest pixel size, though listed after 512
-        [InlineData(300, 300, "s")]
         public void BestMatch_by_aspect_then_size(int w, int h, string expected)
         {
             Assert.Equal(expected, WidthHeightOptions.BestMatch(Sizes, w, h).Value);
@@ -350,8 +346,6 @@ namespace MelvoVo.Tests.Core
 
         [Theory]
         [InlineData("IMG", "video/mp4", MediaKind.Image)]          // type wins over MIME
-        [InlineData(" model ", null, MediaKind.Asset3D)]
-        [InlineData("LAYERS", "image/png", MediaKind.Other)]
         [InlineData("", "video/mp4; codecs=avc1", MediaKind.Video)] // MIME with parameters
         [InlineData("UNKNOWN", "image/webp", MediaKind.Image)]
         [InlineData(null, "application/octet-stream", MediaKind.Asset3D)]

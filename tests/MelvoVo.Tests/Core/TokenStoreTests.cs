@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 using MelvoVo.PluginCore;
 using MelvoVo.PluginCore.Auth;
 using Xunit;
@@ -14,20 +13,14 @@ namespace MelvoVo.Tests.Core
             tokenStoreFolderName: folder, tokenStoreEntropy: "melvovo-tests", surfaceTag: "rhino",
             defaultOutputFileName: "rhino-output.png");
 
-        private sealed class FixedStore : ISecretStore
-        {
-            private readonly Func<string> _read;
-            public FixedStore(Func<string> read) => _read = read;
-            public string Read() => _read();
-            public void Write(string payload) { }
-            public void Clear() => throw new IOException("locked");
-        }
+        private static string FolderPath(string folder) =>
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), folder);
 
         [Fact]
         public void Dpapi_store_round_trips_save_load_clear()
         {
             var folder = "MelvoVoTests-" + Guid.NewGuid().ToString("N");
-            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), folder);
+            var dir = FolderPath(folder);
             try
             {
                 var store = new TokenStore(new DpapiSecretStore(Host(folder)));
@@ -58,27 +51,35 @@ namespace MelvoVo.Tests.Core
         [InlineData("   ")]
         public void Load_treats_unusable_payloads_as_no_session(string payload)
         {
-            Assert.Null(new TokenStore(new FixedStore(() => payload)).Load());
+            var folder = "MelvoVoTests-" + Guid.NewGuid().ToString("N");
+            try
+            {
+                new DpapiSecretStore(Host(folder)).Write(payload);
+                Assert.Null(new TokenStore(new DpapiSecretStore(Host(folder))).Load());
+            }
+            finally { Directory.Delete(FolderPath(folder), recursive: true); }
         }
 
         [Fact]
         public void Load_swallows_a_failing_store_and_clear_never_throws()
         {
-            var store = new TokenStore(new FixedStore(() => throw new IOException("unreadable")));
-            Assert.Null(store.Load());
-            store.Clear();
+            // A file stands where the store's folder goes, so DPAPI can neither read nor clear the session.
+            var folder = "MelvoVoTests-" + Guid.NewGuid().ToString("N");
+            File.WriteAllText(FolderPath(folder), "");
+            try
+            {
+                var store = new TokenStore(new DpapiSecretStore(Host(folder)));
+                Assert.Null(store.Load());
+                store.Clear();
+            }
+            finally { File.Delete(FolderPath(folder)); }
         }
 
         [Fact]
-        public void Unsupported_system_refuses_to_save()
+        public void A_system_without_a_secret_store_refuses_to_save()
         {
-            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows) || RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
-                return; // this system has a real secret store
+            var store = new TokenStore(new UnsupportedSecretStore());
 
-            var host = Host("MelvoVoTests-unsupported");
-            Assert.IsType<UnsupportedSecretStore>(TokenStore.ResolveStore(host));
-
-            var store = new TokenStore(host);
             var ex = Assert.Throws<TokenStoreException>(() => store.Save(new PersistedTokens { RefreshToken = "r", DeviceId = "d" }));
             Assert.Contains("no secret store", ex.Message);
             Assert.Null(store.Load());

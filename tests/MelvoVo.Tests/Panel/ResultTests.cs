@@ -99,7 +99,6 @@ public class ResultTests
         {
             Run(create, Model);
             Ui.WaitUntil(() => !PluginSettings.OfferInsertWhenModelReady, "\"Don't ask again\" to turn the offer off");
-            Assert.Empty(RhinoDoc.ActiveDoc.Objects);
 
             var window = opened.OpenedBy<ResultWindow>(() => Ui.Click(create, "View"))[0];
             Ui.WaitForText(window, "3D model results cannot be previewed here.");

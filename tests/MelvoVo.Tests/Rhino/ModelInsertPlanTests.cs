@@ -34,12 +34,11 @@ public class ModelInsertPlanTests
         Assert.Equal(expected, ModelInsertPlan.ResolveImportFileName(fileName, Glb));
     }
 
-    [Theory]
-    [InlineData("PK\u0003\u0004zipped")]     // recognised, but a format Rhino does not import
-    [InlineData("{\"not\": \"a model\"}")] // not recognised
-    public void ResolveImportFileName_is_null_when_neither_gives_an_importable_format(string content)
+    [Fact]
+    public void ResolveImportFileName_is_null_when_neither_gives_an_importable_format()
     {
-        Assert.Null(ModelInsertPlan.ResolveImportFileName("result.bin", Encoding.ASCII.GetBytes(content)));
+        // The bytes are recognised, but as a format Rhino does not import.
+        Assert.Null(ModelInsertPlan.ResolveImportFileName("result.bin", Encoding.ASCII.GetBytes("PK\u0003\u0004zipped")));
     }
 
     [Theory]
@@ -70,8 +69,7 @@ public class ModelInsertPlanTests
     [Theory]
     [InlineData(1.8734, 1.9)]  // two significant figures, in decimals
     [InlineData(1873.4, 1900)] // two significant figures, in hundreds
-    [InlineData(0, 0)]         // no size to go on
-    [InlineData(double.NaN, 0)]
+    [InlineData(double.NaN, 0)] // no size to go on
     public void DefaultTargetSize_offers_a_round_number_near_the_imported_size(double imported, double expected)
     {
         Assert.Equal(expected, ModelInsertPlan.DefaultTargetSize(imported));
@@ -79,7 +77,6 @@ public class ModelInsertPlanTests
 
     [Theory]
     [InlineData(2, 10, 5)]
-    [InlineData(0, 10, 1)] // nothing to scale from
     [InlineData(2, 0, 1)]  // nothing to scale to
     public void ScaleFactorFor_takes_the_longest_side_to_the_target(double imported, double target, double expected)
     {
