@@ -39,12 +39,9 @@ public class CommandTests
         TestSession.SignedOutWithPlatformStore();
         using var host = new TestHost();
 
-        var shown = host.Type("MelvoVoSignIn", "Waiting for approval...");
-        Assert.Matches(@"your sign-in code is \w{4}-\w{4}\.", shown);
-        var url = shown.Substring(shown.IndexOf("Approve it at ") + "Approve it at ".Length).Split(' ')[0];
-        var from = host.Rhino.History.Length;
-        await TestSession.OpenInBrowserAsync(url);
+        var (shown, from) = await host.OpenCommandSignInLinkAsync();
 
+        Assert.Matches(@"your sign-in code is \w{4}-\w{4}\.", shown);
         Assert.True(host.Rhino.WaitFor("MelvoVo: sign-in failed. This operating system has no secret store the plugin can use, so the session cannot be saved.",
             Ui.Timeout, from), host.Rhino.History.Substring(from));
         Assert.False(RdSession.Instance.IsSignedIn);

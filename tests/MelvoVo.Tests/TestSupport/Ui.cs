@@ -146,11 +146,19 @@ public sealed class TestHost : IDisposable
         var session = TestSession.Session;
         session.SignOut();
         session.SetSelectedAccount("personal");
+        var (_, from) = await OpenCommandSignInLinkAsync();
+        if (!Rhino.WaitFor("MelvoVo: signed in as", Ui.Timeout, from)) throw new TimeoutException("MelvoVoSignIn did not sign in:\n" + Rhino.History.Substring(from));
+        TestApi.Server.SetBalance(session.CurrentUser.Uid, "personal", 1000);
+    }
+
+    /// <summary>Types MelvoVoSignIn and opens the link it prints in the browser: returns what it printed, and where the
+    /// command line stood when the link was opened.</summary>
+    public async Task<(string Shown, int From)> OpenCommandSignInLinkAsync()
+    {
         var shown = Type("MelvoVoSignIn", "Waiting for approval...");
         var from = Rhino.History.Length;
         await TestSession.OpenInBrowserAsync(shown.Substring(shown.IndexOf("Approve it at ") + "Approve it at ".Length).Split(' ')[0]);
-        if (!Rhino.WaitFor("MelvoVo: signed in as", Ui.Timeout, from)) throw new TimeoutException("MelvoVoSignIn did not sign in:\n" + Rhino.History.Substring(from));
-        TestApi.Server.SetBalance(session.CurrentUser.Uid, "personal", 1000);
+        return (shown, from);
     }
 
     /// <summary>Dismisses (or stops watching) every job Create's strip shows, as a person tidying up.</summary>
