@@ -13,13 +13,6 @@ namespace MelvoVo.Tests.Panel;
 /// <summary>Create, part 1: the tool picker and browser, the form, the viewport capture strip and the image inputs.</summary>
 public class CreateInputsTests
 {
-    // A label only that tool's form shows, so a test knows which form is up.
-    private static readonly Dictionary<string, string> FormMark = new()
-    {
-        ["tool_render"] = "Creativity", ["tool_concept"] = "Avoid", ["tool_model"] = "Mesh quality",
-        ["tool_upscale"] = "Factor", ["tool_material"] = "Surfaces", ["tool_sketch"] = "Line weight",
-    };
-
     [Fact]
     public async Task Choosing_a_tool_builds_its_form_and_the_browser_finds_one_by_kit_tab_and_search()
     {
@@ -56,7 +49,7 @@ public class CreateInputsTests
         Assert.Contains("Searching every tool you can run.", found);
         Assert.Contains("Image to 3D Model", found); // by its model family, and outside the open kit
         Assert.DoesNotContain("Upscale", found);
-        Ui.WaitForText(create, FormMark["tool_material"]);
+        Ui.WaitForText(create, TestHost.FormMark["tool_material"]);
         Assert.Equal("tool_material", Ui.Get(() => Picker(create).SelectedKey));
         Assert.Equal("brick and glass", Ui.Get(() => Ui.Find<TextArea>(create).Text)); // the prompt both tools have comes along
     }
@@ -267,8 +260,6 @@ public class CreateInputsTests
         var tabs = Ui.Find<TabControl>(await host.ReadyPanelAsync());
         var create = Ui.Get(() => tabs.Pages[0]);
         Ui.Run(() => tabs.SelectedPage = create);
-        Ui.WaitUntil(() => Ui.All<DropDown>(create, IsPicker).FirstOrDefault() is { Enabled: true } p
-                           && FormMark.TryGetValue(p.SelectedKey ?? "", out var mark) && Ui.Text(create).Contains(mark), "the first tool's form");
         return create;
     }
 
@@ -279,7 +270,7 @@ public class CreateInputsTests
     private static void PickTool(Control create, string id)
     {
         Ui.Run(() => Picker(create).SelectedKey = id);
-        Ui.WaitForText(create, FormMark[id]);
+        Ui.WaitForText(create, TestHost.FormMark[id]);
     }
 
     /// <summary>Material Swap's form, its list of images holding just the view captured for it.</summary>

@@ -114,10 +114,20 @@ public sealed class TestHost : IDisposable
         return panel;
     }
 
-    /// <summary>Waits for Create to list the tools in its enabled picker, with Generate below it.</summary>
+    /// <summary>A label only that tool's form shows, so a test knows which form is up.</summary>
+    public static readonly Dictionary<string, string> FormMark = new()
+    {
+        ["tool_render"] = "Creativity", ["tool_concept"] = "Avoid", ["tool_model"] = "Mesh quality",
+        ["tool_upscale"] = "Factor", ["tool_material"] = "Surfaces", ["tool_sketch"] = "Line weight",
+    };
+
+    /// <summary>Waits for Create to list the tools in its enabled picker and to finish loading the picked one, as a person
+    /// does before picking another: "Loading the tool..." gone and that tool's form shown, with Generate below it.</summary>
     public static void WaitForTools(Control create) => Ui.WaitUntil(() =>
-        Ui.All<DropDown>(create, d => d.Enabled && d.Items.Any(i => i.Text == "Render from Viewport")).Count == 1 && Ui.Text(create).Contains("Generate"),
-        "Create with its tools");
+        Ui.All<DropDown>(create, d => d.Enabled && d.Items.Any(i => i.Text == "Render from Viewport")) is [var picker]
+        && Ui.Text(create) is var text && text.Contains("Generate") && !text.Contains("Loading the tool...")
+        && FormMark.TryGetValue(picker.SelectedKey ?? "", out var mark) && text.Contains(mark),
+        "Create with its tools and the picked tool's form");
 
     /// <summary>Signed out with the Account tab's "Sign out" when the panel shows a session; then every tab offers sign-in.</summary>
     public static void SignOut(LormeTor.UI.MelvoVoPanel panel)
