@@ -73,6 +73,10 @@ public sealed class ApiServer : IDisposable
         }
     }
 
+    /// <summary>For tests only: awaited with each request's path before it is answered, as a slow network holds a
+    /// request; when it fails, the request is answered as a failing server answers (500, with its message).</summary>
+    public Func<string, Task> Network { get; set; }
+
     public void Dispose() => _listener.Close();
 
     private static int FreePort()
@@ -100,6 +104,7 @@ public sealed class ApiServer : IDisposable
         Reply reply;
         try
         {
+            Network?.Invoke(context.Request.Url.AbsolutePath).GetAwaiter().GetResult();
             using var body = new MemoryStream();
             context.Request.InputStream.CopyTo(body);
             lock (_gate) reply = Route(context.Request, body.ToArray());
