@@ -25,6 +25,7 @@ internal sealed class ResultWindow : Form
     private Button? _saveAs;
     private Button? _insert;
     private byte[]? _bytes;
+    private Bitmap? _full;
     private int _index;
 
     public event EventHandler<InputImage>? UseAsInputRequested;
@@ -238,12 +239,15 @@ internal sealed class ResultWindow : Form
         if (dialog.ShowDialog(this) != DialogResult.Ok) return;
         try
         {
-            if (_bytes is null)
+            var (index, bytes) = (_index, _bytes);
+            if (bytes is null)
             {
                 SetBusy(true, "Fetching the file...");
-                _bytes = await _session.FetchResultAsync(Result(), CancellationToken.None);
+                bytes = await _session.FetchResultAsync(Result(), CancellationToken.None);
+                // Kept only for the output still shown.
+                if (index == _index) _bytes = bytes;
             }
-            File.WriteAllBytes(dialog.FileName, _bytes);
+            File.WriteAllBytes(dialog.FileName, bytes);
             AssetGridView.LastSaveDirectory = Path.GetDirectoryName(dialog.FileName);
             SetBusy(false, "Saved to " + dialog.FileName);
         }
@@ -291,15 +295,21 @@ internal sealed class ResultWindow : Form
         }
 
         SetBusy(true, "Fetching the full-resolution image...");
+        var index = _index;
         try
         {
             var bytes = await _session.FetchResultAsync(Result(), CancellationToken.None);
+            // Paged on meanwhile: the output now shown has its own fetch.
+            if (index != _index) return;
             _bytes = bytes;
-            _viewer.Image = new Bitmap(_bytes);
+            var previous = _full;
+            _viewer.Image = _full = new Bitmap(_bytes);
+            previous?.Dispose();
             SetBusy(false, string.Empty);
         }
         catch (Exception ex)
         {
+            if (index != _index) return;
             SetBusy(false, ex.Message);
             foreach (var button in _actionButtons) button.Enabled = false;
         }

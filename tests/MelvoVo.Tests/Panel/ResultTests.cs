@@ -80,6 +80,49 @@ public class ResultTests
     }
 
     [Fact]
+    public async Task Paging_a_run_of_two_saves_the_output_paged_to_though_the_other_one_downloads_after_it()
+    {
+        using var opened = new OpenedWindows();
+        using var host = new TestHost();
+        var tabs = Ui.Find<TabControl>(await host.ReadyPanelAsync());
+        var create = Ui.Get(() => tabs.Pages[0]);
+        TestHost.ClearJobStrip(create);
+        var saveTo = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
+        var held = new TaskCompletionSource<bool>();
+        try
+        {
+            // Neither the panel nor MelvoVoGenerate asks for two results, so the run goes to their queue directly.
+            var hash = (await PanelSession.Shared.Client.GetToolAsync("tool_concept")).ToolFieldsHash;
+            var job = PanelSession.Shared.Jobs.Submit(new GenerationRequest("tool_concept", "Concept from Prompt", hash,
+                new Dictionary<string, object> { ["prompt"] = "two desk lamps" }, null, 2));
+            Ui.WaitForText(create, "Concept from Prompt: done");
+
+            // The window opens on the newest output, whose download a slow network holds back.
+            var (first, newest) = (job.Outputs[0].Url, job.Outputs[1].Url);
+            TestApi.Server.Network = path => path == new Uri(newest).AbsolutePath ? held.Task : Task.CompletedTask;
+            var window = opened.OpenedBy<ResultWindow>(() => Ui.Click(create, "View"))[0];
+            Ui.WaitForText(window, "2 of 2");
+            Ui.Click(window, "Previous");
+            Ui.WaitUntil(() => Ui.Text(window).Contains("1 of 2") && Ui.Button(window, "Use as input").Enabled, "the first output at full size");
+
+            held.SetResult(true);
+            await PanelSession.Shared.Client.DownloadAsync(newest); // answered after the held one, which has landed by now
+            FileDialog.Answer = _ => saveTo;
+            Ui.Click(window, "Save as...");
+            Ui.WaitForText(window, "Saved to " + saveTo);
+            Assert.Equal(await PanelSession.Shared.Client.DownloadAsync(first), File.ReadAllBytes(saveTo));
+        }
+        finally
+        {
+            TestApi.Server.Network = null;
+            held.TrySetResult(true);
+            FileDialog.Answer = null;
+            File.Delete(saveTo);
+            TestHost.ClearJobStrip(create);
+        }
+    }
+
+    [Fact]
     public async Task Declining_the_model_offer_for_good_leaves_the_result_window_to_insert_it_where_Rhino_asks()
     {
         using var opened = new OpenedWindows();
