@@ -119,13 +119,25 @@ public class AccountTests
             Assert.Contains("This team has not granted the Rhino plugin.", Ui.Text(Page(panel, "Account")));
             Assert.Contains("Library and Uploads stay open.", Ui.Text(create));
 
+            // Retry while the account service is down says so in the command line, and Create stays blocked.
+            TestApi.Server.Network = path => path.EndsWith("/plugin/me") ? Task.FromException(new Exception("The account service is down.")) : Task.CompletedTask;
+            var from = host.Rhino.History.Length;
+            Ui.Click(create, "Retry");
+            Assert.True(host.Rhino.WaitFor("The account service is down.", Ui.Timeout, from), host.Rhino.History);
+            TestApi.Server.Network = null;
+            Assert.Contains("Plugin access not granted", Ui.Text(create));
+
             Ui.Click(create, "Bill to my account");
             Ui.WaitForText(create, "Generate");
             Assert.Equal("personal", RdSession.Instance.SelectedAccountId);
             Ui.WaitUntil(() => Shown(strip) == "Personal", "the strip to show personal");
             Assert.DoesNotContain("has not granted", Ui.Text(Page(panel, "Account")));
         }
-        finally { BackToPersonal(panel); }
+        finally
+        {
+            TestApi.Server.Network = null;
+            BackToPersonal(panel);
+        }
     }
 
     [Fact]

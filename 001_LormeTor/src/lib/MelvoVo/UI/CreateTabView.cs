@@ -195,8 +195,15 @@ namespace LormeTor.UI
             var retry = new Button { Text = "Retry" };
             retry.Click += async (_, _) =>
             {
-                await RdSession.Instance.RefreshAccountsAsync(CancellationToken.None).ConfigureAwait(true);
-                _session.RaiseAccountChanged();
+                try
+                {
+                    await RdSession.Instance.RefreshAccountsAsync(CancellationToken.None).ConfigureAwait(true);
+                    _session.RaiseAccountChanged();
+                }
+                catch (Exception e)
+                {
+                    RhinoApp.WriteLine("MelvoVo: checking the team's access again failed. " + e.Message);
+                }
             };
             var billPersonal = new Button { Text = "Bill to my account" };
             billPersonal.Click += async (_, _) =>
