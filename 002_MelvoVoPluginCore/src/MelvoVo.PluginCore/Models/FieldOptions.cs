@@ -51,12 +51,23 @@ namespace MelvoVo.PluginCore.Models
 
             foreach (var option in optionsArray.EnumerateArray())
             {
-                var text = option.TryGetProperty("text", out var textProp) ? textProp.GetString() ?? "" : "";
-                var value = option.TryGetProperty("value", out var valueProp) ? valueProp.GetString() ?? "" : "";
+                var text = option.TryGetProperty("text", out var textProp) ? ScalarText(textProp) : "";
+                var value = option.TryGetProperty("value", out var valueProp) ? ScalarText(valueProp) : "";
                 parsed.Add(new FieldOption(text, value));
             }
 
             return parsed;
+        }
+
+        /// <summary>A string as it is; a number or a boolean as its JSON text, as a field's default is read.</summary>
+        private static string ScalarText(JsonElement element)
+        {
+            return element.ValueKind switch
+            {
+                JsonValueKind.String => element.GetString() ?? "",
+                JsonValueKind.Number or JsonValueKind.True or JsonValueKind.False => element.GetRawText(),
+                _ => "",
+            };
         }
     }
 }
