@@ -10,7 +10,11 @@ internal static class Icons
 {
     private const float Grid = 24f;
 
-    public static Bitmap OpenInNew(int size, Color color) => Render(size, color, BuildOpenInNew());
+    public static Bitmap OpenInNew(int size, Color color)
+    {
+        using var path = BuildOpenInNew();
+        return Render(size, color, path);
+    }
 
     /// <summary>Material Icons "open_in_new": an arrow leaving a box's corner.</summary>
     private static GraphicsPath BuildOpenInNew()

@@ -100,7 +100,7 @@ internal sealed class ImageSlot : Drawable
         {
             var remove = RemoveBounds();
             g.FillRectangle(_hoverRemove ? Theme.Accent : Color.FromArgb(0, 0, 0, 176), remove);
-            var pen = new Pen(Theme.OnCanvas, 1.4f);
+            using var pen = new Pen(Theme.OnCanvas, 1.4f);
             g.DrawLine(pen, remove.X + 4, remove.Y + 4, remove.Right - 4, remove.Bottom - 4);
             g.DrawLine(pen, remove.Right - 4, remove.Y + 4, remove.X + 4, remove.Bottom - 4);
         }
@@ -110,14 +110,15 @@ internal sealed class ImageSlot : Drawable
             // A small magnifier, sitting left of the remove affordance.
             var view = ViewBounds();
             g.FillRectangle(_hoverView ? Theme.Accent : Color.FromArgb(0, 0, 0, 176), view);
-            var lens = new Pen(Theme.OnCanvas, 1.3f);
+            using var lens = new Pen(Theme.OnCanvas, 1.3f);
             var circle = new RectangleF(view.X + 3.5f, view.Y + 3.5f, 6.5f, 6.5f);
             g.DrawEllipse(lens, circle);
             g.DrawLine(lens, circle.Right - 1, circle.Bottom - 1, view.Right - 3.5f, view.Bottom - 3.5f);
         }
 
         var border = _dragOver ? Theme.Accent : Theme.Rule;
-        g.DrawRectangle(new Pen(border, _dragOver ? 2 : 1), new RectangleF(0.5f, 0.5f, Width - 1, Height - 1));
+        using var frame = new Pen(border, _dragOver ? 2 : 1);
+        g.DrawRectangle(frame, new RectangleF(0.5f, 0.5f, Width - 1, Height - 1));
     }
 
     private RectangleF RemoveBounds() => new(Width - RemoveButtonSize - 3, 3, RemoveButtonSize, RemoveButtonSize);

@@ -160,7 +160,8 @@ internal sealed class KitCardGrid : Drawable
     private static void PaintCard(Graphics g, Kit kit, RectangleF bounds, bool hover, Font titleFont, Font metaFont)
     {
         g.FillRectangle(Theme.CanvasRaised, bounds);
-        g.DrawRectangle(new Pen(hover ? Theme.AccentLight : Theme.Rule, hover ? 2 : 1), Inset(bounds, 0.5f));
+        using (var frame = new Pen(hover ? Theme.AccentLight : Theme.Rule, hover ? 2 : 1))
+            g.DrawRectangle(frame, Inset(bounds, 0.5f));
 
         var x = bounds.X + TextInset;
         var textWidth = bounds.Width - (TextInset * 2);

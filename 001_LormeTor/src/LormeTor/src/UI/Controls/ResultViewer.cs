@@ -91,7 +91,8 @@ namespace LormeTor.UI.Controls
                 graphics.ResetClip();
                 graphics.RestoreTransform();
 
-                graphics.DrawLine(new Pen(Theme.Accent, 2), seam, 0, seam, Height);
+                using var divider = new Pen(Theme.Accent, 2);
+                graphics.DrawLine(divider, seam, 0, seam, Height);
                 return;
             }
 
