@@ -82,12 +82,15 @@ internal sealed class ToolInputPlan
         var rows = new List<KeyValuePair<string, string>> { new("Tool", ToolName) };
         if (PromptField is not null && !string.IsNullOrWhiteSpace(request.Prompt))
             rows.Add(new(Describe(PromptField), request.Prompt!));
-        var actualSize = request.Size is not null
-            ? (request.Size.Width, request.Size.Height)
+        var option = request.Size ?? (DeclaredSizes.Count > 0 ? DeclaredSizes[0] : null);
+        var actualSize = option is not null
+            ? (option.Width, option.Height)
             : request.CaptureSize;
         if (actualSize is not null)
             rows.Add(new("Output size", $"{actualSize.Value.Width} x {actualSize.Value.Height}"));
-        rows.Add(new("Seed", request.Seed?.ToString(CultureInfo.InvariantCulture) ?? "Random"));
+        var seedField = _fields.FirstOrDefault(f => f.Type == "SEED");
+        var seed = seedField is null ? request.Seed : BuildSeed(seedField, request.Seed) as long?;
+        rows.Add(new("Seed", seed?.ToString(CultureInfo.InvariantCulture) ?? "Random"));
         return rows;
     }
 

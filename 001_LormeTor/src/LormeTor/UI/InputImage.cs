@@ -84,12 +84,15 @@ internal sealed class InputImage
     public static InputImage FromFile(string path)
     {
         var bytes = File.ReadAllBytes(path);
+        var preview = Decode(bytes);
         return new InputImage(Path.GetFileName(path))
         {
             Bytes = bytes,
             FileName = Path.GetFileName(path),
             ContentType = GuessContentType(path),
-            Preview = Decode(bytes)
+            Preview = preview,
+            Width = preview?.Width ?? 0,
+            Height = preview?.Height ?? 0
         };
     }
 

@@ -277,7 +277,11 @@ internal sealed class ToolForm
                 if (value is string str) text = str;
                 else if (value is IDictionary<string, object?> dict
                          && dict.TryGetValue("value", out var inner))
+                {
                     text = inner as string ?? string.Empty;
+                    if (magic is not null && dict.TryGetValue("magicMode", out var mode) && mode is string key)
+                        magic.SelectedKey = key;
+                }
                 else text = box.Text;
                 box.Text = text;
             },

@@ -197,6 +197,7 @@ internal sealed class ToolBrowserDialog : Dialog<ToolSummary?>
     private void BuildTabRow(Kit kit)
     {
         var labels = kit.Tabs;
+        if (!labels.Contains(_activeTab)) _activeTab = Kit.AllTab;
 
         // One tab would only repeat what the caption already says, so the row is
         // dropped rather than showing a single button highlighted by default.
@@ -212,7 +213,7 @@ internal sealed class ToolBrowserDialog : Dialog<ToolSummary?>
             Spacing = new Size(6, 0),
         };
         foreach (var label in labels) tabList.Items.Add(label);
-        tabList.SelectedIndex = 0;
+        tabList.SelectedKey = _activeTab;
         tabList.SelectedIndexChanged += (_, _) =>
         {
             _activeTab = tabList.SelectedKey ?? "All";
