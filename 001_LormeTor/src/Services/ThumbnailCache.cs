@@ -50,8 +50,12 @@ internal sealed class ThumbnailCache
         var hit = TryGet(key);
         if (hit is not null)
             return Task.FromResult<Bitmap?>(hit);
-        return _inFlight.GetOrAdd(key, k => new Lazy<Task<Bitmap?>>(
-            () => DownloadAsync(k, url, ct), LazyThreadSafetyMode.ExecutionAndPublication)).Value;
+        // The download is shared, so no one caller's token may cancel it for the others.
+        var shared = _inFlight.GetOrAdd(key, k => new Lazy<Task<Bitmap?>>(
+            () => DownloadAsync(k, url, CancellationToken.None), LazyThreadSafetyMode.ExecutionAndPublication)).Value;
+        return ct.CanBeCanceled
+            ? shared.ContinueWith(t => t.Result, ct, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default)
+            : shared;
     }
 
     private async Task<Bitmap?> DownloadAsync(string key, string url, CancellationToken ct)

@@ -415,6 +415,7 @@ internal sealed class PanelSession
             return;
         }
 
+        var previous = Rd.SelectedAccountId;
         Rd.SetSelectedAccount(accountId);
         try
         {
@@ -423,6 +424,8 @@ internal sealed class PanelSession
         }
         catch (Exception ex)
         {
+            // The catalogue is still the previous account's, so that account stays selected.
+            Rd.SetSelectedAccount(previous);
             RhinoApp.WriteLine("MelvoVo: switching account failed. " + ex.Message);
         }
 

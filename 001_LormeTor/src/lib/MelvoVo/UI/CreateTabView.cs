@@ -43,6 +43,7 @@ namespace LormeTor.UI
         private FormSnapshot _carryOver;
         private CancellationTokenSource _costRequest;
         private bool _suppressToolChange;
+        private bool _cannotRun;
 
         public CreateTabView(PanelSession session)
         {
@@ -631,6 +632,12 @@ namespace LormeTor.UI
             }
             _form.ApplyValidationStyling();
             var missing = _form.MissingRequiredLabels();
+            if (missing.Count == 0 && _cannotRun)
+            {
+                // The cost preview said this run cannot go; its message or wall stays as shown.
+                _generateButton.Enabled = false;
+                return;
+            }
             _validationPanel.Visible = missing.Count > 0;
             if (missing.Count > 0)
             {
@@ -661,6 +668,7 @@ namespace LormeTor.UI
                 {
                     return;
                 }
+                _cannotRun = !preview.CanRun;
                 _costLabel.Text = "Estimated cost: " + preview.TotalTokens.ToString("N0", System.Globalization.CultureInfo.CurrentCulture) + " tokens";
                 if (preview.CanRun)
                 {
