@@ -82,7 +82,7 @@ internal sealed class ToolInputPlan
         var rows = new List<KeyValuePair<string, string>> { new("Tool", ToolName) };
         if (PromptField is not null && !string.IsNullOrWhiteSpace(request.Prompt))
             rows.Add(new(Describe(PromptField), request.Prompt!));
-        var option = request.Size ?? (DeclaredSizes.Count > 0 ? DeclaredSizes[0] : null);
+        var option = SizeSent(request);
         var actualSize = option is not null
             ? (option.Width, option.Height)
             : request.CaptureSize;
@@ -174,9 +174,13 @@ internal sealed class ToolInputPlan
         return integral ? (long)Math.Round(value) : Math.Round(value, 2);
     }
 
+    /// <summary>The declared size a run sends: the one asked for, else the tool's first.</summary>
+    private WidthHeightOption? SizeSent(ToolInputRequest request) =>
+        request.Size ?? (DeclaredSizes.Count > 0 ? DeclaredSizes[0] : null);
+
     private object? BuildSize(FieldNode field, ToolInputRequest request)
     {
-        var option = request.Size ?? (DeclaredSizes.Count > 0 ? DeclaredSizes[0] : null);
+        var option = SizeSent(request);
         if (string.Equals(ReadDisplaySelectFormat(field.Display), "value", StringComparison.Ordinal))
             return option?.Value;
         var actual = option is not null ? (option.Width, option.Height) : request.CaptureSize;
