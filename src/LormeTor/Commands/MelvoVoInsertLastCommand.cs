@@ -22,8 +22,8 @@ public sealed class MelvoVoInsertLastCommand : RhinoCommand
                 return Result.Nothing;
             }
 
-            var (result, packet) = pending.Value;
-            return ModelInsertFlow.Run(doc, packet, result.FileName, result.Job.ToolName)
+            var (result, bytes) = pending.Value;
+            return ModelInsertFlow.Run(doc, bytes, result.FileName, result.Job.ToolName)
                 ? Result.Success
                 : Result.Cancel;
         }

@@ -148,21 +148,21 @@ internal sealed class AssetGridView : Panel
 
         var popOutRow = BuildPopOutRow();
 
-        var header = new List<StackLayoutItem>();
+        var rows = new List<StackLayoutItem>();
         if (popOutRow is not null)
         {
-            header.Add(new StackLayoutItem(popOutRow, false));
+            rows.Add(new StackLayoutItem(popOutRow, false));
         }
         var filterRow = BuildFilterRow();
         if (filterRow is not null)
         {
-            header.Add(new StackLayoutItem(filterRow, false));
+            rows.Add(new StackLayoutItem(filterRow, false));
         }
-        header.Add(new StackLayoutItem(_loadingBar, false));
-        header.Add(new StackLayoutItem(_scroll, true));
+        rows.Add(new StackLayoutItem(_loadingBar, false));
+        rows.Add(new StackLayoutItem(_scroll, true));
         if (showActionBar)
         {
-            header.Add(new StackLayoutItem(_actionBar, false));
+            rows.Add(new StackLayoutItem(_actionBar, false));
         }
 
         var signedInLayout = new StackLayout
@@ -171,7 +171,7 @@ internal sealed class AssetGridView : Panel
             Spacing = 6,
             HorizontalContentAlignment = HorizontalAlignment.Stretch
         };
-        foreach (var item in header)
+        foreach (var item in rows)
         {
             signedInLayout.Items.Add(item);
         }
@@ -734,15 +734,15 @@ internal sealed class AssetGridView : Panel
 
     private Control BuildActionBar()
     {
-        var apply = new Button { Text = "Use as input" };
-        apply.Click += (_, _) =>
+        var useAsInput = new Button { Text = "Use as input" };
+        useAsInput.Click += (_, _) =>
         {
             if (_grid.Selected is not null)
             {
                 Activate(_grid.Selected);
             }
         };
-        _useAsInput = apply;
+        _useAsInput = useAsInput;
 
         var save = new Button { Text = "Save as..." };
         save.Click += (_, _) => SaveSelectedAsync();
@@ -775,7 +775,7 @@ internal sealed class AssetGridView : Panel
                 {
                     Orientation = Orientation.Horizontal,
                     Spacing = 5,
-                    Items = { new StackLayoutItem(apply, true), new StackLayoutItem(save, true) }
+                    Items = { new StackLayoutItem(useAsInput, true), new StackLayoutItem(save, true) }
                 },
                 new StackLayout
                 {

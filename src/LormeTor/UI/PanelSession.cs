@@ -73,7 +73,7 @@ internal sealed class PanelSession
 {
     private const int MaxRecentTools = 8;
 
-    private (SessionResult result, byte[] packet)? _pendingInsert;
+    private (SessionResult result, byte[] bytes)? _pendingInsert;
     private readonly List<string> _recentToolIds = new();
     private static readonly Lazy<PanelSession> Lazy = new(() => new PanelSession());
 
@@ -251,7 +251,7 @@ internal sealed class PanelSession
         }
     }
 
-    public (SessionResult result, byte[] packet)? TakePendingInsert()
+    public (SessionResult result, byte[] bytes)? TakePendingInsert()
     {
         lock (_insertLock)
         {

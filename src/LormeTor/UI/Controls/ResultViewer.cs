@@ -71,7 +71,7 @@ namespace LormeTor.UI.Controls
                 return;
             }
 
-            var image = _actualSize ? ActualRect(_image.Size) : FitInside(_image.Size, bounds);
+            var imageRect = _actualSize ? ActualRect(_image.Size) : FitInside(_image.Size, bounds);
 
             if (_wipe && _compare is not null)
             {
@@ -87,7 +87,7 @@ namespace LormeTor.UI.Controls
 
                 graphics.SaveTransform();
                 graphics.SetClip(new RectangleF(seam, 0, Width - seam, Height));
-                graphics.DrawImage(_image, image);
+                graphics.DrawImage(_image, imageRect);
                 graphics.ResetClip();
                 graphics.RestoreTransform();
 
@@ -96,7 +96,7 @@ namespace LormeTor.UI.Controls
                 return;
             }
 
-            graphics.DrawImage(_image, image);
+            graphics.DrawImage(_image, imageRect);
         }
 
         RectangleF ActualRect(Size image) => new(
