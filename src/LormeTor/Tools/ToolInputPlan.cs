@@ -23,9 +23,8 @@ internal sealed class ToolInputPlan
         ToolFieldsHash = detail.ToolFieldsHash;
         _fields = NodeDefParser.FlattenFields(NodeDefParser.ParseFields(detail.Fields));
 
-        var sizeField = _fields.FirstOrDefault(f => f.Type == "WIDTH_HEIGHT");
-        SizeField = sizeField;
-        DeclaredSizes = sizeField is null ? [] : WidthHeightOptions.Parse(sizeField.Display);
+        SizeField = _fields.FirstOrDefault(f => f.Type == "WIDTH_HEIGHT");
+        DeclaredSizes = SizeField is null ? [] : WidthHeightOptions.Parse(SizeField.Display);
         PromptField = _fields.FirstOrDefault(f => f.Type == "PROMPT");
         ImageField = _fields.FirstOrDefault(f => f.Type == "IMG" || f.Type == "IMGS");
     }
@@ -198,7 +197,7 @@ internal sealed class ToolInputPlan
         if (request.Images.Count == 0)
             return null;
         return field.Type == "IMGS"
-            ? request.Images.Select(i => (object?)i).ToList()
+            ? request.Images.ToList()
             : request.Images[0];
     }
 

@@ -102,7 +102,7 @@ internal sealed class AccountTabView : Panel
         var manageDevices = new Button { Text = "Manage connected devices" };
         manageDevices.Click += (_, _) => RdSession.OpenManageDevices();
 
-        var scroller = new Scrollable
+        _signedInBody = new Scrollable
         {
             ExpandContentWidth = true,
             Border = BorderType.None,
@@ -137,7 +137,6 @@ internal sealed class AccountTabView : Panel
                 },
             },
         };
-        _signedInBody = scroller;
         _bodyHost = new Panel();
         Content = _bodyHost;
         Refresh();

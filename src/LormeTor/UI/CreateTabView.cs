@@ -13,7 +13,6 @@ using LormeTor.Jobs;
 using LormeTor.RhinoHost;
 using LormeTor.UI.Controls;
 using Rhino;
-using TokenWallCtaView = LormeTor.UI.Controls.TokenWallCtaView;
 
 namespace LormeTor.UI
 {
@@ -244,7 +243,7 @@ namespace LormeTor.UI
 
         private Control BuildCreateBody()
         {
-            var body = new StackLayout
+            return new StackLayout
             {
                 Padding = new Eto.Drawing.Padding(9),
                 Spacing = 7,
@@ -263,7 +262,6 @@ namespace LormeTor.UI
                     _formHost
                 }
             };
-            return body;
         }
 
         public Task AfterSignInAsync()

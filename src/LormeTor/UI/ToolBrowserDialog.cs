@@ -144,7 +144,7 @@ internal sealed class ToolBrowserDialog : Dialog<ToolSummary?>
                     Orientation = Orientation.Horizontal,
                     Spacing = 6,
                     VerticalContentAlignment = VerticalAlignment.Center,
-                    Items = { new StackLayoutItem(footer, expand: true), (Control)cancel },
+                    Items = { new StackLayoutItem(footer, expand: true), cancel },
                 },
             },
         };

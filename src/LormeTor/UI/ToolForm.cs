@@ -404,7 +404,7 @@ internal sealed class ToolForm
 
         // A checkbox carries its own caption, so the label lives inside the control.
         Bind(field, label: null,
-             read: () => (object)(check.Checked ?? false),
+             read: () => check.Checked ?? false,
              isEmpty: () => false,
              write: v => check.Checked = v is bool b && b,
              describe: () => check.Checked == true ? "Yes" : "No");
@@ -519,7 +519,7 @@ internal sealed class ToolForm
 
         var label = FieldLabel(field);
         Bind(field, label,
-            read: () => boxes.Where(b => b.Checked == true).Select(b => (object)(string)b.Tag!).ToList(),
+            read: () => boxes.Where(b => b.Checked == true).Select(b => b.Tag!).ToList(),
             isEmpty: () => !boxes.Any(b => b.Checked == true),
             write: value =>
             {

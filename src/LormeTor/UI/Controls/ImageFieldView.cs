@@ -192,7 +192,7 @@ internal sealed class ImageFieldView : Panel
                 _slotRows.Items.Add(row);
                 inRow = 0;
             }
-            row.Items.Add(expand ? new StackLayoutItem(control, true) : new StackLayoutItem(control, false));
+            row.Items.Add(new StackLayoutItem(control, expand));
             inRow++;
         }
 
@@ -307,8 +307,7 @@ internal sealed class ImageFieldView : Panel
         foreach (var (label, source) in order)
         {
             var item = new ButtonMenuItem { Text = label };
-            var captured = source;
-            item.Click += (_, _) => SourceRequested?.Invoke(this, captured);
+            item.Click += (_, _) => SourceRequested?.Invoke(this, source);
             menu.Items.Add(item);
         }
         menu.Show(anchor);
@@ -316,14 +315,13 @@ internal sealed class ImageFieldView : Panel
 
     private static Control StrengthNotice()
     {
-        var label = new Label
+        return new Label
         {
             Text = "Strength uses this tool's default. It is not adjustable from the plugin yet.",
             TextColor = Theme.Muted,
             Font = SystemFonts.Default(7.5f),
             Wrap = WrapMode.Word,
         };
-        return label;
     }
 
     private static string SlotCaption(InputImage image)
