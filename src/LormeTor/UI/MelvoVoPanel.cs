@@ -188,7 +188,7 @@ public sealed class MelvoVoPanel : Panel
         });
     }
 
-    /// <summary>Asks once whether to place a finished model in the document. JOB-06.</summary>
+    /// <summary>Asks once whether to place a finished model in the document.</summary>
     private void OfferInsert(Jobs.GenerationJob job)
     {
         if (!job.FromPanel || !PluginSettings.OfferInsertWhenModelReady || _offerOpen) return;

@@ -10,13 +10,13 @@ internal static class Theme
     private const byte Opaque = byte.MaxValue;
 
     /// <summary>The accent colour; the signed-in state takes it.</summary>
-    public static readonly Color Accent = Color.FromArgb(111, 75, 196, 255);
+    public static readonly Color Accent = Color.FromArgb(111, 75, 196, Opaque);
 
     /// <summary>A lighter step of the accent.</summary>
-    public static readonly Color AccentLight = Color.FromArgb(143, 106, 216, 255);
+    public static readonly Color AccentLight = Color.FromArgb(143, 106, 216, Opaque);
 
     /// <summary>A darker step of the accent.</summary>
-    public static readonly Color AccentPressed = Color.FromArgb(87, 57, 156, 255);
+    public static readonly Color AccentPressed = Color.FromArgb(87, 57, 156, Opaque);
 
     /// <summary>The panel canvas, #15131C.</summary>
     public static readonly Color Canvas = Color.FromArgb(21, 19, 28, Opaque);

@@ -42,7 +42,7 @@ internal sealed class ToolBrowserDialog : Dialog<ToolSummary?>
 
     // Null = "show every kit". Otherwise the one kit being browsed.
     private Kit? _openKit;
-    private string _activeTab = "All";
+    private string _activeTab = Kit.AllTab;
 
     public ToolBrowserDialog(PanelSession session)
     {
@@ -164,7 +164,7 @@ internal sealed class ToolBrowserDialog : Dialog<ToolSummary?>
     private void OpenKit(Kit kit)
     {
         _openKit = kit;
-        _activeTab = "All";
+        _activeTab = Kit.AllTab;
         _kitTitle.Text = kit.Label;
         _kitDescription.Text = kit.Description ?? string.Empty;
         BuildTabRow(kit);
@@ -174,7 +174,7 @@ internal sealed class ToolBrowserDialog : Dialog<ToolSummary?>
     private void CloseKit()
     {
         _openKit = null;
-        _activeTab = "All";
+        _activeTab = Kit.AllTab;
         Render();
     }
 
@@ -216,7 +216,7 @@ internal sealed class ToolBrowserDialog : Dialog<ToolSummary?>
         tabList.SelectedKey = _activeTab;
         tabList.SelectedIndexChanged += (_, _) =>
         {
-            _activeTab = tabList.SelectedKey ?? "All";
+            _activeTab = tabList.SelectedKey ?? Kit.AllTab;
             Render();
         };
 
@@ -293,7 +293,7 @@ internal sealed class ToolBrowserDialog : Dialog<ToolSummary?>
 
             // The chip a tool sits under is the most specific thing to say about
             // it, but under "All" it is noise — every card would say the same thing.
-            var section = _activeTab == "All"
+            var section = _activeTab == Kit.AllTab
                 ? entry.KitTags.FirstOrDefault(tag => !string.IsNullOrWhiteSpace(tag))
                     ?? kit.Label
                 : _activeTab;
