@@ -23,12 +23,12 @@ namespace MelvoVo.PluginCore.Auth
                 return previous!;
             }
 
-            if (accounts.Any(a => string.Equals(a.Id, "personal", StringComparison.OrdinalIgnoreCase)))
+            if (accounts.Any(a => string.Equals(a.Id, RdApiConstants.PersonalAccountId, StringComparison.OrdinalIgnoreCase)))
             {
-                return "personal";
+                return RdApiConstants.PersonalAccountId;
             }
 
-            return accounts.Count > 0 ? accounts[0].Id : "personal";
+            return accounts.Count > 0 ? accounts[0].Id : RdApiConstants.PersonalAccountId;
         }
 
         /// <summary>
