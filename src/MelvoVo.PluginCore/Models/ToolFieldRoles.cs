@@ -11,32 +11,32 @@ namespace MelvoVo.PluginCore.Models
     /// </summary>
     public sealed class ToolFieldRoles
     {
-        private ToolFieldRoles(string? promptFieldDefUuid, string? sizeFieldDefUuid, string? mediaFieldDefUuid, string? mediaFieldType, IReadOnlyList<string> requiredDynamicFieldDefUuids)
+        private ToolFieldRoles(string? promptFieldKey, string? sizeFieldKey, string? mediaFieldKey, string? mediaFieldType, IReadOnlyList<string> requiredDynamicFieldKeys)
         {
-            PromptFieldDefUuid = promptFieldDefUuid;
-            SizeFieldDefUuid = sizeFieldDefUuid;
-            MediaFieldDefUuid = mediaFieldDefUuid;
+            PromptFieldKey = promptFieldKey;
+            SizeFieldKey = sizeFieldKey;
+            MediaFieldKey = mediaFieldKey;
             MediaFieldType = mediaFieldType;
-            RequiredDynamicFieldDefUuids = requiredDynamicFieldDefUuids;
+            RequiredDynamicFieldKeys = requiredDynamicFieldKeys;
         }
 
         /// <summary><c>fieldKey</c> of the tool's first <c>type == "PROMPT"</c> field, or null if none.</summary>
-        public string? PromptFieldDefUuid { get; }
+        public string? PromptFieldKey { get; }
 
         /// <summary><c>fieldKey</c> of the tool's first <c>type == "WIDTH_HEIGHT"</c> field, or null if none.</summary>
-        public string? SizeFieldDefUuid { get; }
+        public string? SizeFieldKey { get; }
 
         /// <summary><c>fieldKey</c> of the tool's first <c>type == "IMG"</c>/<c>"IMGS"</c> field, or null if none.</summary>
-        public string? MediaFieldDefUuid { get; }
+        public string? MediaFieldKey { get; }
 
-        /// <summary>Actual media field <c>type</c> discriminator (<c>"IMG"</c> or <c>"IMGS"</c>) when <see cref="MediaFieldDefUuid"/> is set.</summary>
+        /// <summary>Actual media field <c>type</c> discriminator (<c>"IMG"</c> or <c>"IMGS"</c>) when <see cref="MediaFieldKey"/> is set.</summary>
         public string? MediaFieldType { get; }
 
         /// <summary>
         /// <c>fieldKey</c>s of every non-special <c>required=true</c> field, in document order.
         /// Empty when the tool has no dynamic required inputs.
         /// </summary>
-        public IReadOnlyList<string> RequiredDynamicFieldDefUuids { get; }
+        public IReadOnlyList<string> RequiredDynamicFieldKeys { get; }
 
         /// <summary>
         /// True for the special runtime field <c>type</c> discriminators

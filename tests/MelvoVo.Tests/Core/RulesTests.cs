@@ -242,11 +242,11 @@ namespace MelvoVo.Tests.Core
         public void Roles_are_found_by_type_and_required_dynamic_keys_skip_special_types()
         {
             var roles = ToolFieldRoles.Resolve(new NodeDefModel(Json("{'id':'t','fields':" + Fields + "}")));
-            Assert.Equal("prompt", roles.PromptFieldDefUuid);
-            Assert.Equal("size", roles.SizeFieldDefUuid);
-            Assert.Equal("images", roles.MediaFieldDefUuid); // first IMG/IMGS in document order
+            Assert.Equal("prompt", roles.PromptFieldKey);
+            Assert.Equal("size", roles.SizeFieldKey);
+            Assert.Equal("images", roles.MediaFieldKey); // first IMG/IMGS in document order
             Assert.Equal("IMGS", roles.MediaFieldType);
-            Assert.Equal(new[] { "style", "steps" }, roles.RequiredDynamicFieldDefUuids);
+            Assert.Equal(new[] { "style", "steps" }, roles.RequiredDynamicFieldKeys);
         }
 
         [Fact]
