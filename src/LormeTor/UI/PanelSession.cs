@@ -75,7 +75,7 @@ internal sealed class PanelSession
 
     private (SessionResult result, byte[] bytes)? _pendingInsert;
     private readonly List<string> _recentToolIds = new();
-    private static readonly Lazy<PanelSession> Lazy = new(() => new PanelSession());
+    private static readonly Lazy<PanelSession> LazyShared = new(() => new PanelSession());
 
     // The job queue reports back on a worker thread, so the outputs it has finished are written
     // under a lock and read as a snapshot.
@@ -126,7 +126,7 @@ internal sealed class PanelSession
     }
 
     /// <summary>The one session the whole process shares.</summary>
-    public static PanelSession Shared => Lazy.Value;
+    public static PanelSession Shared => LazyShared.Value;
 
     public RdApiClient Client { get; }
 
